@@ -1,5 +1,6 @@
 using MediaExplorer.Helpers;
 using MediaExplorer.Services;
+using System.IO;
 using System.Windows;
 
 namespace MediaExplorer;

@@ -14,14 +14,12 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Windows.Data;
 using System.Windows.Media;
-using DALRIRIO.Licensing.Client;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MediaDevices;
 using MediaExplorer.Models;
 using MediaExplorer.Services;
 using Microsoft.Win32;
-using MediaStream = MediaDevices.FileStream;
 using PlaybackStream = System.IO.FileStream;
 using WpfApp = System.Windows.Application;
 using WpfDragDrop = System.Windows.DragDrop;
@@ -295,7 +293,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     /// May. Both bounds are then cut to whole days, the jump day is cleared and paging restarts at
     /// 0.
     /// </summary>
-    private async Task ApplyDateFilterAsync(DateTime? from, DateTime? to)
+    public async Task ApplyDateFilterAsync(DateTime? from, DateTime? to)
     {
         if (from is DateTime start && to is DateTime end && start.Date > end.Date)
         {

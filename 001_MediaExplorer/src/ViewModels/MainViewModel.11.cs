@@ -1,11 +1,10 @@
+using System.IO;
 using System.Windows;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 
-using MediaExplorer.Interop;
 using MediaExplorer.Models;
 using MediaExplorer.Services;
-using MediaExplorer.Views;
 
 namespace MediaExplorer.ViewModels;
 

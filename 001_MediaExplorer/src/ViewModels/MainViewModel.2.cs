@@ -111,14 +111,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     /// Whether chosen actions stand unprompted — true for "Do nothing", which is the same as the old
     /// two-way toggle being off.
     /// </summary>
-    public bool SuppressAutoPlayPrompt => PlugInAction is DevicePlugInAction.None or DevicePlugInAction.TakeNoAction;
+    public bool SuppressAutoPlayPrompt => PlugInAction is DevicePlugInAction.TakeNoAction;
 
     public Task StartAsync()
     {
         // First load stays quiet.
         _quietFirstLoad = true;
         ApplyDefaultDateRange(reload: false);
-        ApplyPlugInChoice(announce: false);
+        ApplyPlugInChoice(reconnect: false);
         ShowConnect();
         return Task.CompletedTask;
     }
@@ -140,9 +140,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         if (reload)
             if (!IsLocalView)
-                LoadCameraRollAsync(clearSelection: true);
+                LoadCameraRollAsync(showDialog: true);
             else
-                LoadLocalLibraryAsync(clearSelection: true);
+                LoadLocalLibraryAsync(showDialog: true);
     }
 
     /// <summary>
@@ -312,7 +312,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 await ThumbnailDecode.WaitAsync();
                 try
                 {
-                    decoded = await Task.Run(() => BitmapFactory.FromBytes(bytes, pixelWidth, freezeResult: false) as BitmapSource);
+                    decoded = await Task.Run(() => BitmapFactory.FromBytes(bytes, pixelWidth, applyOrientation: false) as BitmapSource);
                 }
                 finally
                 {
@@ -320,7 +320,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
             }
             else
-                decoded = BitmapFactory.FromBytes(bytes, pixelWidth, freezeResult: false) as BitmapSource;
+                decoded = BitmapFactory.FromBytes(bytes, pixelWidth, applyOrientation: false) as BitmapSource;
             if (decoded is null || !photo.IsCurrent(generation))
                 return;
 
@@ -345,11 +345,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         try
         {
-            var prefix = await _camera.ReadPrefixAsync(photo.DevicePath, maxBytes: 1024 * 1024, cancellationToken: token);
+            var prefix = await _camera.ReadPrefixAsync(photo.DevicePath, count: 1024 * 1024, cancellationToken: token);
             var poster = VideoPoster.Find(prefix);
             if (poster is not null || photo.SizeBytes <= (ulong)prefix.Length)
                 return poster;
-            var tail = await _camera.ReadTailAsync(photo.DevicePath, maxBytes: 3 * 1024 * 1024, cancellationToken: token);
+            var tail = await _camera.ReadTailAsync(photo.DevicePath, count: 3 * 1024 * 1024, cancellationToken: token);
             return VideoPoster.Find(tail);
         }
         catch (OperationCanceledException)
@@ -419,7 +419,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 // say what the photo is. But it is worth a line in the log.
                 AppLog.Write("Couldn't read the photo size: " + exception.Message);
             }
-            return new PreviewFrame(BitmapFactory.FromBytes(bytes, decodeWidth, freezeResult: true), naturalWidth, naturalHeight);
+            return new PreviewFrame(BitmapFactory.FromBytes(bytes, decodeWidth, applyOrientation: true), naturalWidth, naturalHeight);
         }
         finally
         {
@@ -461,7 +461,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             _localScan = null;
             _localScanKey = null;
             _pageIndex = 0;
-            return LoadLocalLibraryAsync(clearSelection: true);
+            return LoadLocalLibraryAsync(showDialog: true);
         }
 
         _userDisconnected = false;
@@ -494,7 +494,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return Task.CompletedTask;
         _pageIndex--;
         ExpireUndo();    // the window it was offering to undo is talking about a page that is no longer up
-        return LoadCameraRollAsync(clearSelection: false);
+        return LoadCameraRollAsync(showDialog: false);
     }
 
     [RelayCommand(CanExecute = nameof(CanGoForward))]
@@ -502,7 +502,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         _pageIndex++;
         ExpireUndo();
-        return LoadCameraRollAsync(clearSelection: false);
+        return LoadCameraRollAsync(showDialog: false);
     }
 
     [RelayCommand(CanExecute = nameof(CanViewSelection))]
@@ -579,7 +579,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             _localScanKey = null;
             OnPropertyChanged(nameof(IsVaultOn));
             if (IsLocalView)
-                await LoadLocalLibraryAsync(clearSelection: false);
+                await LoadLocalLibraryAsync(showDialog: false);
 
             token.ThrowIfCancellationRequested();
             PresentLoading();
@@ -765,11 +765,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (IsDiskFile(photo))
         {
             _prompts.ShowProperties(photo, quick,
-                loadRest: () => Task.Run(() => LocalFileProperties.Read(photo)));
+                loadMore: () => Task.Run(() => LocalFileProperties.Read(photo)));
             return Task.CompletedTask;
         }
 
-        _prompts.ShowProperties(photo, quick, loadRest: () => LoadFullPropertiesAsync(photo));
+        _prompts.ShowProperties(photo, quick, loadMore: () => LoadFullPropertiesAsync(photo));
         return Task.CompletedTask;
     }
 }

@@ -104,8 +104,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var choice = _prompts.ConfirmDelete(
             name,
             photos.Count,
-            deleteOnPhone: fromDisk,
-            syncOn: fromDisk && IsSyncOn);
+            localLibrary: fromDisk,
+            syncEnabled: fromDisk && IsSyncOn);
         if (!choice.Accepted)
         {
             return;
@@ -289,7 +289,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // and its cached pages are dropped.
         _pageIndex = 0;
         DropViewCaches();
-        return LoadCameraRollAsync(showProgress: true);
+        return LoadCameraRollAsync(showDialog: true);
     }
 
     private bool CanReorder() => IsLicensed && !IsLoading && !IsDeleting && !IsDownloading;
@@ -324,7 +324,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 // Gives the path to put on the clipboard and, when one was made, a temporary copy
                 // to clean up later.
-                var (path, temp) = await ResolveCopyPathAsync(item);
+                var (path, temp) = await GetLocalFileAsync(item);
                 // An item that can't be resolved is skipped; the status set here stays only if
                 // nothing else is copied.
                 if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
@@ -510,7 +510,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         {
                             // Only a file that really left the phone comes off
                             // the grid and is reported as deleted.
-                            await _camera.DeleteAsync(photo.DevicePath);
+                            await _camera.DeleteAsync(photo.DevicePath, CancellationToken.None);
                             RemovePhoto(photo);
                             deleted++;
                             deletedPaths.Add(photo.DevicePath);
@@ -818,7 +818,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         if (reloadRoll)
         {
-            _ = LoadCameraRollAsync(showProgress: false);
+            _ = LoadCameraRollAsync(showDialog: false);
             return;
         }
 
@@ -828,16 +828,16 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var alreadyLoadedForDevice = string.Equals(_loadedForDeviceId, selected.Id, StringComparison.OrdinalIgnoreCase);
         // Auto-load needs that setting, no load running, an empty grid, a settled device, the
         // not-before time passed, and no earlier load for this device id.
-        if (PlugInAction == DevicePlugInAction.AutoLoad
+        if (PlugInAction == DevicePlugInAction.OpenInMediaExplorer
             && !IsLoading && Photos.Count == 0 && settled
             && DateTime.UtcNow >= _autoNotBeforeUtc
             && !alreadyLoadedForDevice)
         {
-            _ = LoadCameraRollAsync(showProgress: false);
+            _ = LoadCameraRollAsync(showDialog: false);
             return;
         }
 
-        if (PlugInAction != DevicePlugInAction.AutoLoad && Photos.Count == 0 && !IsLoading)
+        if (PlugInAction != DevicePlugInAction.OpenInMediaExplorer && Photos.Count == 0 && !IsLoading)
         {
             ShowArrivalMessage();
         }

@@ -93,7 +93,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             _catalogCount = page.CachedCount;
             _catalogComplete = page.CatalogComplete;
             _searchingRange = !page.CatalogComplete
-                && (HasDateFilter || MediaFilter != MediaTypeFilter.All);
+                && (HasDateFilter || MediaFilter != MediaTypeFilter.Both);
             ShowPhotoPage(visible);
             ShowLoadDialog = false;
             UpdateStatus();
@@ -245,7 +245,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         if (SelectedDevice is null) { return Task.CompletedTask; }
         if (_countTask is { IsCompleted: false }) { return _countTask; }
         var device = SelectedDevice;
-        _countTask = PublishMediaCountsAsync(device);
+        _countTask = EnsureDeviceCountedAsync(device);
         return _countTask;
     }
 
@@ -324,7 +324,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         _catalogCount = cached.CachedCount;
         _catalogComplete = cached.CatalogComplete;
         _searchingRange = !cached.CatalogComplete
-            && (HasDateFilter || MediaFilter != MediaTypeFilter.All);
+            && (HasDateFilter || MediaFilter != MediaTypeFilter.Both);
         _hasNextPage = cached.HasMore || !cached.CatalogComplete;
     }
 
@@ -352,7 +352,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     _catalogComplete = true;
                 }
                 _searchingRange = !_catalogComplete
-                    && (HasDateFilter || MediaFilter != MediaTypeFilter.All);
+                    && (HasDateFilter || MediaFilter != MediaTypeFilter.Both);
                 _hasNextPage = !_catalogComplete || _pageIndex + 1 < PageCount(_catalogCount, PageSize);
                 if (Photos.Count < PageSize) { await ShowCachedPageAsync(deviceId); }
                 NotifyChrome();
@@ -507,7 +507,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private void DeleteLocalFile(PhotoItem photo)
     {
         RecycleLocal(photo.DevicePath, photo.FileName, listed: true);
-        if (photo.Kind == MediaKind.Photo)
+        if (photo.Kind == MediaKind.Image)
         {
             string? folder = Path.GetDirectoryName(photo.DevicePath);
             string stem = Path.GetFileNameWithoutExtension(photo.DevicePath);

@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
-using DALRIRIO.Licensing.Client;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MediaExplorer.Models;
@@ -79,7 +78,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Clearing the key as well as the scan stops the cached listing from being reused for this
         // folder.
         _localScanKey = null;
-        await LoadLocalLibraryAsync();
+        await LoadLocalLibraryAsync(false);
     }
 
     /// <summary>The Undo button lives only as long as the view it was offered in.</summary>
@@ -98,7 +97,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // The photo's own device path is always the first key.
         yield return photo.DevicePath;
         // Only a still image can have a paired video key.
-        if (photo.Kind != PhotoKind.Image) yield break;
+        if (photo.Kind != MediaKind.Image) yield break;
         // For a device path ending in IMG_0001.HEIC, the second key is the same folder's
         // IMG_0001.MOV.
         var folder = Path.GetDirectoryName(photo.DevicePath);
@@ -134,7 +133,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             // Exclusions are stored by file name; `IsExcludedFromSync` later matches them against
             // `FileName`, ignoring case.
             RememberExclusion(map, photo.FileName);
-            if (photo.Kind == PhotoKind.Image)
+            if (photo.Kind == MediaKind.Image)
             {
                 // Excluding IMG_0001.HEIC also records IMG_0001.MOV.
                 var baseName = Path.GetFileNameWithoutExtension(photo.FileName);
@@ -174,7 +173,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // The photo's own path is always dropped, whatever its kind.
         Drop(photo.DevicePath);
         // A live photo is two files — drop the video half too.
-        if (photo.Kind != PhotoKind.Image) return;
+        if (photo.Kind != MediaKind.Image) return;
         // The companion path trims any trailing backslash before adding one: a directory ending in
         // a backslash plus IMG_0002 gives one separator, then IMG_0002.MOV.
         var dir = Path.GetDirectoryName(photo.DevicePath);
@@ -393,7 +392,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     {
         // A device reload needs a selected device, a roll already loaded for it, and no delete in
         // progress.
-        if (IsLocalView) _ = LoadLocalLibraryAsync();
+        if (IsLocalView) _ = LoadLocalLibraryAsync(false);
         else if (SelectedDevice is not null && _loadedForDeviceId is not null && !IsDeleting)
             _ = LoadCameraRollAsync();
     }

@@ -161,7 +161,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                         TransferRate.Note(info.Length, timer.Elapsed);
                         copied++;
                         consecutiveErrors = 0;
-                        SyncSessionLog.Add(photo.FileName, "Copied", info.Length);
+                        SyncSessionLog.Add(photo.FileName, "Copied", info.Length, "");
                         AppLog.Detail("Sync copied " + photo.FileName);
                         if (_phonePresent)
                             ProbeLinkAsync();
@@ -363,7 +363,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             var info = new FileInfo(destination);
             RememberSyncedSize(localSizes, photo, destination, info.Length);
             TransferRate.Note(info.Length, timer.Elapsed);
-            SyncSessionLog.Add(photo.FileName, "Copied", info.Length);
+            SyncSessionLog.Add(photo.FileName, "Copied", info.Length, "");
             AppLog.Detail("Sync copied " + photo.FileName);
             if (_phonePresent)
                 ProbeLinkAsync();

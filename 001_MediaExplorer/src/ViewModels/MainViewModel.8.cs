@@ -14,7 +14,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using DALRIRIO.Licensing.Wpf;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MediaExplorer.Models;
@@ -549,7 +548,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 string? temp = null;
                 try
                 {
-                    var (source, tempCopy) = await OpenConvertSourceAsync(item, choice.SourceFolder);
+                    var (source, tempCopy) = await ResolveFileAsync(item, choice.SourceFolder);
                     // The temporary copy is kept so the finally block can delete it, whether the
                     // item succeeded, failed or was skipped.
                     temp = tempCopy;

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
-using DALRIRIO.Licensing.Client;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MediaExplorer.Collections;
 using MediaExplorer.Models;
@@ -122,6 +121,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
   public ObservableCollection<PhotoDayGroup> DayGroups { get; } = new();
   public ObservableCollection<ConnectedDevice> Devices { get; } = new();
   public ListCollectionView? PhotoGroups { get; }
+  /// <summary>Fires when the decode width changes, so the view drops its stale thumbnails.</summary>
   public event EventHandler? ThumbnailsInvalidated;
   public event EventHandler? DeviceLabelChanged;
   public bool ShowFlatDate => !GroupByDate;
@@ -132,9 +132,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
   public bool HasDevices => Devices.Count > 0;
   public bool IsSourceConnected => SelectedDevice is not null;
   [ObservableProperty] private PhotoViewSize _viewSize;
+  /// <summary>App preference for new and reset sessions.</summary>
   [ObservableProperty] private PhotoViewSize _defaultViewSize;
   [ObservableProperty] private MediaTypeFilter _mediaFilter;
   [ObservableProperty] private MediaTypeFilter _defaultMediaFilter;
+  /// <summary>Rows loaded per page.</summary>
   [ObservableProperty] private int _pageSize = 20;
   [ObservableProperty] private int _defaultPageSize = 20;
   [ObservableProperty] private bool _groupByDate;
@@ -149,8 +151,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
   [ObservableProperty] private DevicePlugInAction _plugInAction;
   [ObservableProperty] private Size _itemSize;
   [ObservableProperty] private int _thumbnailPixels;
+  /// <summary>True while the current location is enumerating — drives the loading spinner.</summary>
   [ObservableProperty] private bool _isLoading;
   [ObservableProperty] private string _loadDetail = "";
+  /// <summary>True when the body is showing the local library instead of the camera roll.</summary>
   [ObservableProperty] private bool _isLocalView;
   [ObservableProperty] private bool _isSyncing;
   public string LinkToolTip { get; private set; } = "USB connection";

@@ -6,10 +6,8 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Windows;
 
-using MediaExplorer.Interop;
 using MediaExplorer.Models;
 using MediaExplorer.Services;
-using MediaExplorer.Views;
 
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
