@@ -1,0 +1,147 @@
+using MediaExplorer.Services;
+using Xunit;
+
+namespace MediaExplorer.Tests;
+
+/// <summary>FolderVault on a temporary folder; the app data (key list, tag files) goes to a temporary folder too.</summary>
+public sealed class FolderVaultTests : IDisposable
+{
+    private const string Password = "correct horse battery staple";
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "vault-test-" + Guid.NewGuid().ToString("N"));
+    private readonly Dictionary<string, byte[]> _originals = new();
+
+    static FolderVaultTests()
+    {
+        var appData = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vault-test-appdata-" + Guid.NewGuid().ToString("N"))).FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", appData);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", appData);
+    }
+
+    public FolderVaultTests()
+    {
+        Directory.CreateDirectory(Path.Combine(_folder, "album"));
+        // One file spans two chunks, one is empty.
+        foreach (var (name, size) in new[] { ("a.jpg", 1000), ("album/b.heic", (1 << 20) + 77), ("c.mov", 0) })
+        {
+            var bytes = new byte[size];
+            Random.Shared.NextBytes(bytes);
+            var path = Path.Combine(_folder, name);
+            File.WriteAllBytes(path, bytes);
+            _originals[path] = bytes;
+        }
+    }
+
+    public void Dispose()
+    {
+        FolderVault.ClearSession();
+        Directory.Delete(_folder, true);
+    }
+
+    private void TurnOn()
+    {
+        FolderVault.Create(_folder, Password);
+        FolderVault.EncryptAll(_folder, null);
+    }
+
+    private Dictionary<string, byte[]> Snapshot() => _originals.Keys.ToDictionary(path => path, File.ReadAllBytes);
+
+    [Fact]
+    public void TurningOnEncryptsEveryFileAndReadsBackOnlyWhileUnlocked()
+    {
+        TurnOn();
+
+        Assert.True(FolderVault.IsEnabled(_folder));
+        Assert.True(FolderVault.Describe(_folder) is { AllEncrypted: true, AnyEncrypted: true });
+        foreach (var (path, original) in _originals)
+        {
+            Assert.NotEqual(original, File.ReadAllBytes(path));
+            Assert.Equal(original.Length, FolderVault.PlainLength(path));
+            Assert.Equal(original, FolderVault.ReadAllBytes(path));
+            var temp = FolderVault.Materialize(path);
+            Assert.Equal(original, File.ReadAllBytes(temp));
+            FolderVault.DeleteTemp(temp);
+            Assert.False(File.Exists(temp));
+        }
+
+        FolderVault.Lock();
+        var locked = _originals.Keys.First();
+        Assert.False(FolderVault.CanRead(locked));
+        Assert.Throws<InvalidOperationException>(() => FolderVault.ReadAllBytes(locked));
+    }
+
+    [Fact]
+    public void WrongPasswordIsRefusedAndChangesNothing()
+    {
+        TurnOn();
+        FolderVault.Lock();
+        var before = Snapshot();
+
+        Assert.False(FolderVault.TryVerifyPassword(_folder, "not the password at all"));
+        Assert.ThrowsAny<Exception>(() => FolderVault.Unlock(_folder, "not the password at all"));
+        Assert.ThrowsAny<Exception>(() => FolderVault.Disable(_folder, "not the password at all", null));
+
+        Assert.False(FolderVault.IsUnlocked(_folder));
+        Assert.True(FolderVault.IsEnabled(_folder));
+        foreach (var (path, bytes) in before)
+            Assert.Equal(bytes, File.ReadAllBytes(path));
+    }
+
+    [Fact]
+    public void ChangedPasswordOpensTheFilesAndTheOldOneNoLonger()
+    {
+        const string next = "another password of some length";
+        TurnOn();
+        FolderVault.ChangeKey(_folder, Password, next, null);
+        FolderVault.Lock();
+
+        Assert.False(FolderVault.TryVerifyPassword(_folder, Password));
+        FolderVault.Unlock(_folder, next);
+        foreach (var (path, original) in _originals)
+            Assert.Equal(original, FolderVault.ReadAllBytes(path));
+    }
+
+    [Fact]
+    public void TurningOffRestoresTheOriginalBytes()
+    {
+        TurnOn();
+        FolderVault.Lock();
+
+        FolderVault.Disable(_folder, Password, null);
+
+        Assert.False(FolderVault.IsEnabled(_folder));
+        Assert.DoesNotContain(FolderVault.EnabledFolders(), folder => folder.Contains(_folder));
+        foreach (var (path, original) in _originals)
+            Assert.Equal(original, File.ReadAllBytes(path));
+    }
+
+    [Fact]
+    public void FileAddedAfterwardsIsEncrypted()
+    {
+        TurnOn();
+        var added = Path.Combine(_folder, "album", "d.jpg");
+        var bytes = new byte[5000];
+        Random.Shared.NextBytes(bytes);
+        File.WriteAllBytes(added, bytes);
+
+        FolderVault.EncryptIfEnabled(_folder, added);
+
+        Assert.True(FolderVault.IsEncrypted(added));
+        Assert.NotEqual(bytes, File.ReadAllBytes(added));
+        Assert.Equal(bytes, FolderVault.ReadAllBytes(added));
+    }
+
+    [Fact]
+    public void TagsOfAnEncryptedFolderSurviveLockAndUnlock()
+    {
+        TurnOn();
+        // MediaTagStore matches items under a folder by a backslash, as on Windows.
+        var item = _folder + "\\a.jpg";
+        MediaTagStore.AddTag(item, "beach");
+
+        FolderVault.Lock();
+        Assert.Empty(MediaTagStore.GetTags(item));
+
+        FolderVault.Unlock(_folder, Password);
+        Assert.Equal(["beach"], MediaTagStore.GetTags(item));
+    }
+}
