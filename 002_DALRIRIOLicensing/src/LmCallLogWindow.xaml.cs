@@ -38,6 +38,18 @@ public partial class LmCallLogWindow : Window
     private void OnCloseClick(object sender, RoutedEventArgs e) => Close();
 
     /// <summary>
+    /// Walks up the visual tree from child and returns the nearest ancestor of type T, or null.
+    /// </summary>
+    public static T? FindParent<T>(System.Windows.DependencyObject? child) where T : System.Windows.DependencyObject
+    {
+        while (child is not null and not T)
+            child = child is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(child)
+                : LogicalTreeHelper.GetParent(child);
+        return child as T;
+    }
+
+    /// <summary>
     /// Without this, a right-click would open the menu for whichever row was selected before.
     /// </summary>
     private void OnCallLogRightButtonDown(object sender, MouseButtonEventArgs e)
