@@ -1,0 +1,78 @@
+/*
+ * STAND-IN for the DALRIRIO License Manager server (see Program.cs). It answers the calls that
+ * LicenseManagerClient makes, with the same JSON shapes, and refuses every one of them: validation
+ * finds no license, requests are refused, no tax is calculated, checkout is not created and stays
+ * unpaid, and no build is published. Only the status probe and the published settings answer
+ * plainly, so the app sees a reachable manager that is not in maintenance.
+ */
+using System.Net;
+using System.Text;
+using System.Text.Json;
+
+namespace DALRIRIO.LicenseManagerStandIn;
+
+public sealed class LicenseManagerServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+
+    public LicenseManagerServer(int port)
+    {
+        BaseUrl = $"http://127.0.0.1:{port}";
+        _listener.Prefixes.Add(BaseUrl + "/");
+    }
+
+    public string BaseUrl { get; }
+
+    public void Start()
+    {
+        _listener.Start();
+        _ = Task.Run(ServeAsync);
+    }
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = await _listener.GetContextAsync();
+            }
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException)
+            {
+                return;
+            }
+
+            var request = context.Request;
+            var (status, body) = Answer(request.HttpMethod, request.Url?.AbsolutePath.TrimEnd('/') ?? "");
+            Console.WriteLine($"{DateTime.Now:T} {request.HttpMethod} {request.Url?.AbsolutePath} -> {status}");
+            var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body, JsonSerializerOptions.Web));
+            context.Response.StatusCode = status;
+            context.Response.ContentType = "application/json";
+            await context.Response.OutputStream.WriteAsync(bytes);
+            context.Response.Close();
+        }
+    }
+
+    private static (int Status, object Body) Answer(string method, string path)
+    {
+        var post = method == "POST";
+        if (!post && path.EndsWith("/status"))
+            return (200, new { maintenance = false });
+        if (post && path.EndsWith("/licenses/validate"))
+            return (200, new { ok = false, message = "No license is on record for this computer." });
+        if (post && path.EndsWith("/requests"))
+            return (200, new { ok = false, code = "refused", message = "The license request was refused. No license or trial is issued." });
+        if (post && path.EndsWith("/tax"))
+            return (200, new { ok = false, message = "Tax cannot be calculated: no payment is taken." });
+        if (!post && path.EndsWith("/settings"))
+            return (200, new { yearEnabled = true, perpetualEnabled = true, packEnabled = true });
+        if (post && path.EndsWith("/checkout"))
+            return (200, new { ok = false, message = "Checkout is not available. Nothing has been paid." });
+        if (!post && path.Contains("/checkout/"))
+            return (200, new { ok = false, cancelled = false });
+        return (404, new { ok = false, message = "Not found." });
+    }
+
+    public void Dispose() => _listener.Close();
+}
