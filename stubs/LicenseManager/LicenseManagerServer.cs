@@ -17,7 +17,8 @@ public sealed class LicenseManagerServer : IDisposable
 
     public LicenseManagerServer(int port)
     {
-        BaseUrl = $"http://127.0.0.1:{port}";
+        // On Windows, http.sys lets a user without admin rights listen on "localhost" only.
+        BaseUrl = $"http://{(OperatingSystem.IsWindows() ? "localhost" : "127.0.0.1")}:{port}";
         _listener.Prefixes.Add(BaseUrl + "/");
     }
 

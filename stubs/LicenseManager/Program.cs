@@ -3,7 +3,7 @@
  * server: it listens on loopback only and ALWAYS refuses — no license, no trial, no seat, and
  * checkout stays unpaid. Start it, then point the app or tests at it:
  *   dotnet run --project stubs/LicenseManager -- 5187
- *   DALRIRIO_LICENSE_MANAGER_URL=http://127.0.0.1:5187
+ *   DALRIRIO_LICENSE_MANAGER_URL=http://127.0.0.1:5187   (http://localhost:5187 on Windows)
  * The port comes from the first argument, else LICENSE_MANAGER_PORT, else 5187.
  */
 using DALRIRIO.LicenseManagerStandIn;
