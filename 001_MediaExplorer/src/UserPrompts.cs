@@ -87,8 +87,8 @@ public sealed class UserPrompts : IUserPrompts
     public bool AskUnlockVault(string folder, Func<CancellationToken, Task> afterUnlocked) =>
         Show(new UnlockVaultWindow(folder)) == true && RunUnlocked(folder, afterUnlocked);
 
-    /// <summary>FolderVault offers no unlock by the session password alone, so this asks as <see cref="AskUnlockVault"/> does.</summary>
-    public bool TrySessionUnlockVault(string folder, Func<CancellationToken, Task> afterUnlocked) => AskUnlockVault(folder, afterUnlocked);
+    public bool TrySessionUnlockVault(string folder, Func<CancellationToken, Task> afterUnlocked) =>
+        FolderVault.UnlockWithSessionPassword(folder) && RunUnlocked(folder, afterUnlocked);
 
     /// <summary>Runs the work that follows an unlock under the progress window, which may cancel it.</summary>
     private bool RunUnlocked(string folder, Func<CancellationToken, Task> afterUnlocked)
