@@ -774,8 +774,7 @@ namespace MediaExplorer.Services
             AppendUntil(device, needed, filter, dates, progress, cancellationToken);
             bool complete = _indexComplete || PassedWindow(dates);
             CameraPage page = PageOf(_newestFirst ? _index.OrderByDescending(photo => photo.CapturedAt).ThenByDescending(ImageNumber) : _index.OrderBy(photo => photo.CapturedAt).ThenBy(ImageNumber), skip, pageSize, filter, dates);
-            page.CachedCount = CountMatching(filter, dates);
-            page.CatalogComplete = complete;
+            page = page with { CachedCount = CountMatching(filter, dates), CatalogComplete = complete };
             return page;
         }
 
@@ -824,14 +823,14 @@ namespace MediaExplorer.Services
             MediaDevice device = EnsureConnected(deviceId);
             cancellationToken.ThrowIfCancellationRequested();
             if (!EnsureMonthPaths(device))
-                return new PrefetchStep(0, null, 0, Done: true);
+                return new PrefetchStep(0, null, 0, Finished: true);
 
             int count = CountMatching(filter, dates);
             bool complete = _indexComplete || PassedWindow(dates);
             if (complete || (maxItems > 0 && count >= maxItems))
             {
                 int pageCount = PageCount(count, pageSize);
-                return new PrefetchStep(pageCount, complete ? pageCount : null, count, Done: true);
+                return new PrefetchStep(pageCount, complete ? pageCount : null, count, Finished: true);
             }
 
             int rankedPage = count / pageSize + 1;
@@ -949,8 +948,7 @@ namespace MediaExplorer.Services
             => _thread.InvokeAsync(_ =>
             {
                 CameraPage page = PageOf(_index, skip, pageSize, filter, dates);
-                page.CachedCount = CountMatching(filter, dates);
-                page.CatalogComplete = _indexComplete || PassedWindow(dates);
+                page = page with { CachedCount = CountMatching(filter, dates), CatalogComplete = _indexComplete || PassedWindow(dates) };
                 return page;
             }, cancellationToken);
 
