@@ -3,11 +3,17 @@ using System.Text;
 namespace MediaExplorer.Services;
 
 /// <summary>
-/// The TIFF structure of a photo's EXIF, found after its "Exif\0\0" marker: a JPEG's APP1 segment or
-/// a HEIC's Exif item. Reads the few tags the app needs; anything out of bounds reads as absent.
+/// The TIFF structure of a photo's EXIF, found after its "Exif\0\0" marker (a JPEG's APP1 segment, an
+/// iPhone HEIC's Exif item) or, failing that, by a TIFF header whose first IFD follows it at once (a
+/// HEIC Exif item written without the marker). Reads the few tags the app needs; anything out of
+/// bounds reads as absent.
 /// </summary>
 internal sealed class ExifBlock
 {
+    // "II*" or "MM*" with IFD0 right behind the eight-byte header.
+    private static readonly byte[] LittleHeader = [(byte)'I', (byte)'I', 42, 0, 8, 0, 0, 0];
+    private static readonly byte[] BigHeader = [(byte)'M', (byte)'M', 0, 42, 0, 0, 0, 8];
+
     private readonly byte[] _bytes;
     private readonly int _start;
     private readonly bool _little;
@@ -27,7 +33,7 @@ internal sealed class ExifBlock
         while (from < bytes.Length)
         {
             int found = bytes.AsSpan(from).IndexOf(marker);
-            if (found < 0) return null;
+            if (found < 0) break;
             int start = from + found + marker.Length;
             if (start + 8 <= bytes.Length)
             {
@@ -38,7 +44,9 @@ internal sealed class ExifBlock
             }
             from = start;
         }
-        return null;
+        int little = bytes.AsSpan().IndexOf(LittleHeader), big = bytes.AsSpan().IndexOf(BigHeader);
+        if (little < 0 && big < 0) return null;
+        return little >= 0 && (big < 0 || little < big) ? new ExifBlock(bytes, little, little: true) : new ExifBlock(bytes, big, little: false);
     }
 
     /// <summary>Where IFD0 starts, counted from the TIFF header like every EXIF offset.</summary>

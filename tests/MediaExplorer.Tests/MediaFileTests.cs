@@ -1,0 +1,77 @@
+using MediaExplorer.Services;
+using Xunit;
+
+namespace MediaExplorer.Tests;
+
+/// <summary>HEIC through libheif, GPS out of EXIF and QuickTime, and the world map's data.</summary>
+public sealed class MediaFileTests
+{
+    private static byte[] Data(string name) => File.ReadAllBytes(Path.Combine("Data", name));
+
+    [Fact]
+    public void HEIC_decodes_to_its_size_and_converts_to_a_JPEG()
+    {
+        byte[] heic = Data("gps.heic");
+        Assert.True(HeicBitmap.IsHeic(heic));
+        Assert.False(HeicBitmap.IsHeic(Data("plain.jpg")));
+        Assert.Equal((64, 48), HeicBitmap.Size(heic));
+
+        var full = HeicBitmap.Decode(heic, 0, false);
+        var scaled = HeicBitmap.Decode(heic, 32, false);
+        Assert.Equal((64, 48), (full.PixelWidth, full.PixelHeight));
+        Assert.Equal((32, 24), (scaled.PixelWidth, scaled.PixelHeight));
+        // The test image runs from dark to bright red left to right.
+        Assert.True(full.Pixels[(63 + 10 * 64) * 3] > full.Pixels[10 * 64 * 3] + 150);
+
+        string folder = Directory.CreateTempSubdirectory("heic").FullName;
+        string source = Path.Combine(folder, "IMG_0001.HEIC"), target = Path.Combine(folder, "IMG_0001.jpg");
+        File.WriteAllBytes(source, heic);
+        ImageConvert.Convert(source, target);
+        byte[] jpeg = File.ReadAllBytes(target);
+        Assert.Equal([0xFF, 0xD8], jpeg[..2]);
+        Directory.Delete(folder, recursive: true);
+    }
+
+    [Fact]
+    public void Damaged_HEIC_is_refused_with_an_error()
+    {
+        byte[] heic = Data("gps.heic")[..200];
+        Assert.Throws<InvalidDataException>(() => HeicBitmap.Decode(heic, 0, false));
+    }
+
+    [Fact]
+    public void GPS_comes_out_of_a_photo_that_has_it_and_not_out_of_one_without()
+    {
+        Assert.True(GeoLocation.TryLocate(Data("gps.jpg"), out double latitude, out double longitude));
+        Assert.Equal(47.6062, latitude, 3);
+        Assert.Equal(-122.332, longitude, 3);
+
+        Assert.True(GeoLocation.TryLocate(Data("gps.heic"), out latitude, out longitude));
+        Assert.Equal((47.6062, -122.332), (Math.Round(latitude, 4), Math.Round(longitude, 3)));
+
+        Assert.False(GeoLocation.TryLocate(Data("plain.jpg"), out _, out _));
+
+        // A video's QuickTime "©xyz" atom: two-byte length, two-byte language, ISO 6709 text.
+        byte[] movie = [0, 0, 0, 30, 0xA9, (byte)'x', (byte)'y', (byte)'z', 0, 18, 0x15, 0xC7, .. "+35.6895+139.6917/"u8];
+        Assert.True(GeoLocation.TryLocate(movie, out latitude, out longitude));
+        Assert.Equal((35.6895, 139.6917), (latitude, longitude));
+    }
+
+    [Fact]
+    public void The_world_map_data_loads()
+    {
+        Assert.True(WorldAtlas.Countries.Count > 150);
+        var france = WorldAtlas.Countries.Single(country => country.Name == "France");
+        Assert.NotNull(france.Label);
+        Assert.All(france.Shape.Figures, figure => Assert.All(figure, point =>
+            Assert.InRange(point.X, 0, WorldAtlas.Width)));
+        Assert.Empty(WorldAtlas.States);
+
+        // Europe, most important places only.
+        var places = WorldAtlas.PlacesIn(-10, 30, 35, 60, 1).Select(city => city.Name).ToList();
+        Assert.Contains("London", places);
+        Assert.Contains("Paris", places);
+        Assert.DoesNotContain("Tokyo", places);
+        Assert.Contains(WorldAtlas.Cities, city => city.Name == "Tokyo" && city.Rank == 0);
+    }
+}
