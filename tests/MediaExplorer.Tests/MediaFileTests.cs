@@ -27,8 +27,9 @@ public sealed class MediaFileTests
         string source = Path.Combine(folder, "IMG_0001.HEIC"), target = Path.Combine(folder, "IMG_0001.jpg");
         File.WriteAllBytes(source, heic);
         ImageConvert.Convert(source, target);
-        byte[] jpeg = File.ReadAllBytes(target);
-        Assert.Equal([0xFF, 0xD8], jpeg[..2]);
+        Assert.Equal([0xFF, 0xD8], File.ReadAllBytes(target)[..2]);
+        ImageConvert.Convert(source, Path.ChangeExtension(target, ".png"));
+        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(Path.ChangeExtension(target, ".png"))[..4]);
         Directory.Delete(folder, recursive: true);
     }
 

@@ -117,13 +117,30 @@ namespace System.Windows.Media.Imaging
             => throw new NotSupportedException("Only WPF decodes JPEG and PNG.");
     }
 
-    public sealed class JpegBitmapEncoder
+    public abstract class BitmapEncoder
+    {
+        public List<BitmapFrame> Frames { get; } = [];
+        public abstract void Save(Stream stream);
+    }
+
+    public sealed class JpegBitmapEncoder : BitmapEncoder
     {
         public int QualityLevel { get; set; } = 75;
-        public List<BitmapFrame> Frames { get; } = [];
 
-        public void Save(Stream stream)
+        public override void Save(Stream stream)
             => new ImageWriter().WriteJpg(Frames[0].Pixels, Frames[0].PixelWidth, Frames[0].PixelHeight,
                 ColorComponents.RedGreenBlue, stream, QualityLevel);
+    }
+
+    public sealed class PngBitmapEncoder : BitmapEncoder
+    {
+        public override void Save(Stream stream)
+            => new ImageWriter().WritePng(Frames[0].Pixels, Frames[0].PixelWidth, Frames[0].PixelHeight,
+                ColorComponents.RedGreenBlue, stream);
+    }
+
+    public sealed class GifBitmapEncoder : BitmapEncoder
+    {
+        public override void Save(Stream stream) => throw new NotSupportedException("Only WPF writes GIF.");
     }
 }

@@ -39,11 +39,19 @@ internal static class HeicBitmap
         return bitmap;
     }
 
-    /// <summary>Writes the HEIC photo at <paramref name="sourcePath"/> as a JPEG at <paramref name="destPath"/>.</summary>
+    /// <summary>
+    /// Writes the HEIC photo at <paramref name="sourcePath"/> to <paramref name="destPath"/>: a JPEG, or a
+    /// PNG or GIF when the destination's extension asks for one.
+    /// </summary>
     public static void ConvertFile(string sourcePath, string destPath)
     {
         BitmapSource image = Decode(File.ReadAllBytes(sourcePath), 0, false);
-        var encoder = new JpegBitmapEncoder { QualityLevel = 92 };
+        BitmapEncoder encoder = Path.GetExtension(destPath).ToLowerInvariant() switch
+        {
+            ".png" => new PngBitmapEncoder(),
+            ".gif" => new GifBitmapEncoder(),
+            _ => new JpegBitmapEncoder { QualityLevel = 92 },
+        };
         encoder.Frames.Add(BitmapFrame.Create(image));
         using FileStream output = File.Create(destPath);
         encoder.Save(output);
