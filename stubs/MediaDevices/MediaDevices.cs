@@ -32,7 +32,7 @@ public class MediaDeviceEventArgs : EventArgs
 
 public sealed class MediaDevice : IDisposable
 {
-    public const string RootVariable = "MEDIADEVICES_ROOT";
+    private const string RootVariable = "MEDIADEVICES_ROOT";
 
     private readonly string _folder;
     private readonly Dictionary<string, string> _facts;

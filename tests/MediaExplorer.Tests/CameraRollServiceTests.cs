@@ -1,4 +1,3 @@
-using MediaDevices;
 using MediaExplorer.Models;
 using MediaExplorer.Services;
 using Xunit;
@@ -27,11 +26,11 @@ public sealed class CameraRollServiceTests : IDisposable
             string name = i % 3 == 0 ? $"IMG_{i:0000}.MOV" : i % 3 == 1 ? $"IMG_{i:0000}.JPG" : $"IMG_{i:0000}.HEIC";
             string path = Path.Combine(Directory.CreateDirectory(Path.Combine(_dcim, i <= 6 ? "100APPLE" : "101APPLE")).FullName, name);
             if (i % 3 == 0) File.WriteAllBytes(path, [0, 0, 0, 20, .. "ftypqt  "u8, 0, 0, 0, 0, .. "qt  "u8]);
-            else File.Copy(Path.Combine("Data", i == 1 ? "gps.jpg" : i % 3 == 1 ? "plain.jpg" : "gps.heic"), path);
+            else File.Copy(Path.Combine(AppContext.BaseDirectory, "Data", i == 1 ? "gps.jpg" : i % 3 == 1 ? "plain.jpg" : "gps.heic"), path);
             File.SetLastWriteTime(path, First.AddDays(i));
         }
         File.WriteAllText(Path.Combine(_dcim, "100APPLE", "IMG_0001.AAE"), "<plist/>"); // not media: never listed
-        Environment.SetEnvironmentVariable(MediaDevice.RootVariable, _root);
+        Environment.SetEnvironmentVariable("MEDIADEVICES_ROOT", _root); // where the MediaDevices stand-in finds its devices
     }
 
     public void Dispose()

@@ -6,7 +6,7 @@ namespace MediaExplorer.Tests;
 /// <summary>HEIC through libheif, GPS out of EXIF and QuickTime, and the world map's data.</summary>
 public sealed class MediaFileTests
 {
-    private static byte[] Data(string name) => File.ReadAllBytes(Path.Combine("Data", name));
+    private static byte[] Data(string name) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", name));
 
     [Fact]
     public void HEIC_decodes_to_its_size_and_converts_to_a_JPEG()
