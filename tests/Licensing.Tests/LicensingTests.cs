@@ -52,12 +52,15 @@ public sealed class LicensingTests : IDisposable
     public void StartupWithoutStoredLicenseIsLocked()
     {
         var service = new LicenseService("MediaExplorer");
+        LmCallLog.Clear();
 
         var status = service.CheckAndSynchronize();
 
         Assert.Equal(LicenseUiKind.Locked, status.UiKind);
         Assert.False(status.AllowsAppUse);
         Assert.False(service.HasStoredLicense);
+        // The manager understood the check (a body it cannot parse gets 400) and found no key.
+        Assert.StartsWith("200", Assert.Single(LmCallLog.Snapshot()).Status);
     }
 
     [Fact]
