@@ -299,6 +299,8 @@ public sealed class LicenseService : IDisposable
                     "License Manager could not confirm a free seat for this computer.");
             }
 
+            // The seat check-in is retried in the background, for up to an hour.
+            StartSiteTelemetryRetry();
             return;
         }
 
