@@ -91,24 +91,35 @@ public sealed class CameraRollServiceTests : IDisposable
     public async Task Paging_and_prefetch_report_the_totals()
     {
         string id = await DeviceIdAsync();
-        // Each step catalogs one more page, as the app's background prefetch calls it.
-        var steps = new List<PrefetchStep>();
-        do steps.Add(await _service.PrefetchNextPageAsync(id, 10, MediaTypeFilter.Both, CaptureWindow.All, 0, new Progress<string>(), CancellationToken.None));
-        while (!steps[^1].Finished && steps.Count < 5);
-        Assert.Equal([10, 12], steps.Select(item => item.CachedItems));
-        PrefetchStep step = steps[^1];
-        Assert.Equal(2, step.TotalPages);
-        Assert.True(step.Finished);
-
         CameraPage first = await PageAsync(0, pageSize: 10);
         Assert.Equal(10, first.Photos.Count);
         Assert.True(first.HasMore);
+        Assert.False(first.CatalogComplete);
+        // A page read back from the catalog, without the device, is the same page in the same order.
+        Assert.Equal(first.Photos, (await _service.ReadCachedPageAsync(0, 10, MediaTypeFilter.Both, CaptureWindow.All)).Photos);
+
+        // The background prefetch goes on from what the page load catalogued, one page a step.
+        var steps = new List<PrefetchStep>();
+        do steps.Add(await _service.PrefetchNextPageAsync(id, 10, MediaTypeFilter.Both, CaptureWindow.All, 0, new Progress<string>(), CancellationToken.None));
+        while (!steps[^1].Finished && steps.Count < 5);
+        PrefetchStep step = Assert.Single(steps);
+        Assert.Equal((2, 2, 12), (step.PageNumber, step.TotalPages, step.CachedItems));
+        Assert.True(step.Finished);
+
         CameraPage second = await PageAsync(10, pageSize: 10);
         Assert.Equal(["IMG_0002.HEIC", "IMG_0001.JPG"], second.Photos.Select(photo => photo.FileName));
         Assert.False(second.HasMore);
 
         (int photos, int videos) = await _service.CountRollAsync(id);
         Assert.Equal((8, 4), (photos, videos));
+    }
+
+    [Fact]
+    public async Task A_day_is_found_at_its_place_in_the_roll()
+    {
+        // Newest first: IMG_0012, IMG_0011, then IMG_0010, the first item taken on or before that day.
+        int found = await _service.FindMatchIndexAsync(await DeviceIdAsync(), First.AddDays(10), MediaTypeFilter.Both, new Progress<string>(), CancellationToken.None);
+        Assert.Equal(2, found);
     }
 
     [Fact]

@@ -762,7 +762,7 @@ namespace MediaExplorer.Services
             CancellationToken cancellationToken)
         {
             if (!string.Equals(_indexDeviceId, _connectedId, StringComparison.OrdinalIgnoreCase))
-                ForgetRoll();
+                ForgetRollNow();
             _indexDeviceId = _connectedId;
 
             progress.Report("Listing photo folders...");
@@ -797,7 +797,7 @@ namespace MediaExplorer.Services
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 int index = 0;
-                foreach (PhotoItem photo in _index)
+                foreach (PhotoItem photo in InRollOrder())
                 {
                     if (!Matches(photo, filter)) continue;
                     DateTime when = photo.CapturedAt;
@@ -947,7 +947,7 @@ namespace MediaExplorer.Services
             CancellationToken cancellationToken = default)
             => _thread.InvokeAsync(_ =>
             {
-                CameraPage page = PageOf(_index, skip, pageSize, filter, dates);
+                CameraPage page = PageOf(InRollOrder(), skip, pageSize, filter, dates);
                 page = page with { CachedCount = CountMatching(filter, dates), CatalogComplete = _indexComplete || PassedWindow(dates) };
                 return page;
             }, cancellationToken);
@@ -1139,6 +1139,11 @@ namespace MediaExplorer.Services
                 if (Matches(photo, filter) && dates.Contains(photo.CapturedAt)) count++;
             return count;
         }
+
+        /// <summary>The catalogued items in the order pages show them.</summary>
+        private IEnumerable<PhotoItem> InRollOrder() => _newestFirst
+            ? _index.OrderByDescending(photo => photo.CapturedAt).ThenByDescending(ImageNumber)
+            : _index.OrderBy(photo => photo.CapturedAt).ThenBy(ImageNumber);
 
         private static int ImageNumber(PhotoItem photo)
         {
