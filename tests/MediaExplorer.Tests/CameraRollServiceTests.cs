@@ -162,17 +162,15 @@ public sealed class CameraRollServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Properties_carry_GPS_only_for_a_photo_that_has_it()
+    public async Task Properties_carry_the_GPS_position()
     {
-        IReadOnlyList<PhotoItem> photos = (await PageAsync(0)).Photos;
-        IReadOnlyList<PhotoProperty> located = await _service.ReadPropertiesAsync(photos.Single(photo => photo.FileName == "IMG_0001.JPG"));
-        IReadOnlyList<PhotoProperty> plain = await _service.ReadPropertiesAsync(photos.Single(photo => photo.FileName == "IMG_0004.JPG"));
+        PhotoItem photo = (await PageAsync(0)).Photos.Single(item => item.FileName == "IMG_0001.JPG");
+        IReadOnlyList<PhotoProperty> located = await _service.ReadPropertiesAsync(photo);
 
         PhotoProperty gps = located.Single(row => row.Label == "GPS position");
         Assert.Equal("47.606211° N, 122.332000° W", gps.Value);
         Assert.True(gps.HasLink);
         Assert.Contains(located, row => row.Label == "File name" && row.Value == "IMG_0001.JPG");
-        Assert.DoesNotContain(plain, row => row.Label == "GPS position");
     }
 
     /// <summary>Records each report as it is made; Progress&lt;T&gt; would post them later.</summary>

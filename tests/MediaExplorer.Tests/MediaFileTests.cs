@@ -1,3 +1,4 @@
+using MediaExplorer.Models;
 using MediaExplorer.Services;
 using Xunit;
 
@@ -56,6 +57,22 @@ public sealed class MediaFileTests
         byte[] movie = [0, 0, 0, 30, 0xA9, (byte)'x', (byte)'y', (byte)'z', 0, 18, 0x15, 0xC7, .. "+35.6895+139.6917/"u8];
         Assert.True(GeoLocation.TryLocate(movie, out latitude, out longitude));
         Assert.Equal((35.6895, 139.6917), (latitude, longitude));
+    }
+
+    [Fact]
+    public void The_local_library_lists_its_photos_and_videos()
+    {
+        string folder = Directory.CreateTempSubdirectory("library").FullName;
+        Directory.CreateDirectory(Path.Combine(folder, "2024"));
+        foreach (string name in new[] { "a.JPG", "2024/b.mov", "._a.JPG", "notes.txt" })
+            File.WriteAllBytes(Path.Combine(folder, name), [1, 2, 3]);
+
+        var all = LocalLibrary.List(folder, recursive: true).OrderBy(photo => photo.FileName).ToList();
+        Assert.Equal([("a.JPG", MediaKind.Image), ("b.mov", MediaKind.Video)], all.Select(photo => (photo.FileName, photo.Kind)));
+        Assert.Equal(3UL, all[0].SizeBytes);
+        Assert.Equal(["a.JPG"], LocalLibrary.List(folder, recursive: false).Select(photo => photo.FileName));
+        Assert.Empty(LocalLibrary.List(Path.Combine(folder, "gone"), recursive: true));
+        Directory.Delete(folder, recursive: true);
     }
 
     [Fact]
