@@ -42,12 +42,15 @@ base.OnStartup(e);
 try
 {
 Services.AppLog.Write("Checking the license.");
+var splash = new SplashWindow(); //shown while the license is read
+splash.Show();
 //reads license without blocking UI thread
 var licenseCheck = Task.Run(() => _license.CheckAndSynchronize());
 var frame = new System.Windows.Threading.DispatcherFrame();
 licenseCheck.ContinueWith(_ => frame.Continue = false,
 TaskScheduler.FromCurrentSynchronizationContext());
 System.Windows.Threading.Dispatcher.PushFrame(frame);
+splash.Close();
 licenseCheck.GetAwaiter().GetResult(); //propagate errors
 var licenseGranted = _license.Status.AllowsAppUse;
 Services.AppLog.Write(licenseGranted ? "License allows the camera roll." : "A license is required.");

@@ -1,4 +1,3 @@
-using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Navigation;
@@ -7,19 +6,17 @@ using MediaExplorer.Services;
 
 namespace MediaExplorer;
 
-/// <summary>Lists a photo's properties at once, then adds the rows that <c>loadMore</c> reads.</summary>
+/// <summary>Lists a photo's properties at once, then the fuller list that <c>loadMore</c> reads (the same rows first).</summary>
 public partial class PropertiesWindow : Window
 {
-    private readonly ObservableCollection<PhotoProperty> _rows;
     private readonly Func<Task<IReadOnlyList<PhotoProperty>>>? _loadMore;
 
     public PropertiesWindow(PhotoItem photo, IReadOnlyList<PhotoProperty> properties, Func<Task<IReadOnlyList<PhotoProperty>>>? loadMore)
     {
         InitializeComponent();
-        _rows = new ObservableCollection<PhotoProperty>(properties);
         _loadMore = loadMore;
         Heading.Text = photo.FileName;
-        Rows.ItemsSource = _rows;
+        Rows.ItemsSource = properties;
     }
 
     private async void Window_Loaded(object sender, RoutedEventArgs e)
@@ -28,7 +25,7 @@ public partial class PropertiesWindow : Window
         MoreText.Visibility = Visibility.Visible;
         try
         {
-            foreach (var row in await _loadMore()) _rows.Add(row);
+            Rows.ItemsSource = await _loadMore();
         }
         catch (Exception ex) { AppLog.Write("Couldn't read more properties: " + ex.Message); }
         MoreText.Visibility = Visibility.Collapsed;
