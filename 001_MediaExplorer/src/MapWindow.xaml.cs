@@ -43,7 +43,6 @@ public partial class MapWindow : Window
             Map.SetPins(pins);
             Map.ShowLoadedPins();
         }
-        Map.FitPins();
         StatusText.Text = $"{pins.Count:N0} of {_items.Count:N0} items have a location.";
     }
 
