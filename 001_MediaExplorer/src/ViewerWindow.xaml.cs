@@ -72,6 +72,8 @@ public partial class ViewerWindow : Window
             Picture.Visibility = Visibility.Collapsed;
             Player.Visibility = Visibility.Visible;
             Player.Source = new Uri(path);
+            // The player ignores the clip's own turn, so a portrait video is stood upright here.
+            Player.LayoutTransform = new System.Windows.Media.RotateTransform(90 * await Task.Run(() => Services.VideoOrientation.QuarterTurns(path)));
             Player.Play();
         }
         catch (Exception ex) when (!load.IsCancellationRequested) { StateText.Text = ex.Message; }

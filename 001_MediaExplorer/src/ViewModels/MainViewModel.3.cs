@@ -499,6 +499,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
                     {
                         throw new IOException(photo.FileName + " was not saved completely.");
                     }
+                    // A download into a protected folder is encrypted like the rest of it.
+                    if (FolderVault.Protects(path))
+                        await Task.Run(() => FolderVault.EncryptFile(path));
                     saved++;
                     savedBytes += size;
                     session.ItemFinished(size);
