@@ -434,12 +434,13 @@ public sealed class LicenseViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Needs the pay section visible, complete user details and a request code; the request code is
-    /// included because checkout is created against it.
+    /// Needs the pay section visible, complete user details, a validated address and a request
+    /// code; the request code is included because checkout is created against it.
     /// </summary>
     public bool CanPayWithStripe =>
         ShowPaySection
         && HasRequiredUserInfo
+        && AddressValidated
         && !string.IsNullOrWhiteSpace(RequestCode);
 
     /// <summary>

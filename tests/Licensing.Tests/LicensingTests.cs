@@ -167,6 +167,25 @@ public sealed class LicensingTests : IDisposable
     }
 
     [Fact]
+    public async Task PayStaysDisabledUntilTheAddressIsValidated()
+    {
+        var view = new LicenseViewModel(new LicenseService("MediaExplorer"))
+        {
+            RequestKind = LicenseKind.SingleComputerYear, CustomerEmail = "ann.lee@example.com", FullName = "Ann Lee",
+            Address = "12 Main St", City = "Springfield", State = "CA", Zip = "90210"
+        };
+
+        view.ValidateAddressCommand.Execute(null);
+        for (var i = 0; i < 200 && !view.ValidateAddressCommand.CanExecute(null); i++)
+            await Task.Delay(25);
+
+        // The stand-in calculates no tax, so the address stays unvalidated.
+        Assert.True(view.ShowPaySection && view.HasRequiredUserInfo && view.RequestCode.Length > 0);
+        Assert.False(view.AddressValidated);
+        Assert.False(view.PayWithStripeCommand.CanExecute(null));
+    }
+
+    [Fact]
     public void UnreachableManagerReadsAsUnreachable()
     {
         Environment.SetEnvironmentVariable(LicenseContacts.BaseUrlSetting, $"http://127.0.0.1:{FreePort()}");
