@@ -144,7 +144,6 @@ public partial class SyncWindow : Window
 
     private void SyncNow_Click(object sender, RoutedEventArgs e)
     {
-        _enabled = true;
         if (SyncSlider.Value < 0.5)
         {
             SyncSlider.Value = 1;
