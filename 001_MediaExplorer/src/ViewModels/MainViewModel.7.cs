@@ -555,6 +555,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             _syncDetail = text;
             OnPropertyChanged(nameof(SyncToolTip));
+            OnPropertyChanged(nameof(SyncStatus));
         }
 
         var dispatcher = Application.Current?.Dispatcher;
