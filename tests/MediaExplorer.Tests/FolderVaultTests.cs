@@ -144,4 +144,17 @@ public sealed class FolderVaultTests : IDisposable
         FolderVault.Unlock(_folder, Password);
         Assert.Equal(["beach"], MediaTagStore.GetTags(item));
     }
+
+    [Fact]
+    public void TagFilterFindsTheTaggedItemsAndDropsOneWhoseTagIsRemoved()
+    {
+        // The local view keeps an item when MediaTagStore.HasTag(path, filter) holds.
+        var items = new[] { "a.jpg", "c.mov", "d.jpg" }.Select(name => Path.Combine(_folder, name)).ToArray();
+        MediaTagStore.AddTag(items[0], "trip");
+        MediaTagStore.AddTag(items[1], "trip");
+        Assert.Equal(items[..2], items.Where(item => MediaTagStore.HasTag(item, "trip")));
+
+        MediaTagStore.RemoveTag(items[0], "trip");
+        Assert.Equal([items[1]], items.Where(item => MediaTagStore.HasTag(item, "trip")));
+    }
 }

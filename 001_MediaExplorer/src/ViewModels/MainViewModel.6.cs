@@ -508,6 +508,21 @@ public partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
+    [RelayCommand]
+    private void AddTag(string tag) => TagSelection(tag, MediaTagStore.AddTag);
+
+    [RelayCommand]
+    private void RemoveTag(string tag) => TagSelection(tag, MediaTagStore.RemoveTag);
+
+    private void TagSelection(string tag, Action<string, string> change)
+    {
+        foreach (var photo in _selected)
+        {
+            change(photo.DevicePath, tag);
+        }
+        NotifyTagsChanged();
+    }
+
     private static void RefreshTagFlags(IEnumerable<PhotoItem> photos)
     {
         foreach (var photo in photos)
