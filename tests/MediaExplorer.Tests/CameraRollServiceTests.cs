@@ -93,6 +93,7 @@ public sealed class CameraRollServiceTests : IDisposable
         string id = await DeviceIdAsync();
         CameraPage first = await PageAsync(0, pageSize: 10);
         Assert.Equal(10, first.Photos.Count);
+        Assert.Equal("IMG_0003.MOV", first.Photos[^1].FileName); // the newest ten: a folder is read whole
         Assert.True(first.HasMore);
         Assert.False(first.CatalogComplete);
         // A page read back from the catalog, without the device, is the same page in the same order.
@@ -117,9 +118,10 @@ public sealed class CameraRollServiceTests : IDisposable
     [Fact]
     public async Task A_day_is_found_at_its_place_in_the_roll()
     {
-        // Newest first: IMG_0012, IMG_0011, then IMG_0010, the first item taken on or before that day.
-        int found = await _service.FindMatchIndexAsync(await DeviceIdAsync(), First.AddDays(10), MediaTypeFilter.Both, new Progress<string>(), CancellationToken.None);
-        Assert.Equal(2, found);
+        await PageAsync(0, pageSize: 10); // the day is looked for in what a page load catalogued
+        // Newest first: IMG_0012 to IMG_0006, then IMG_0005, the first item taken on or before that day.
+        int found = await _service.FindMatchIndexAsync(await DeviceIdAsync(), First.AddDays(5), MediaTypeFilter.Both, new Progress<string>(), CancellationToken.None);
+        Assert.Equal(7, found);
     }
 
     [Fact]

@@ -184,6 +184,7 @@ namespace MediaExplorer.Services
         {
             _indexPaths.Remove(devicePath);
             _index.RemoveAll(photo => string.Equals(photo.DevicePath, devicePath, StringComparison.OrdinalIgnoreCase));
+            _fullCatalog?.RemoveAll(photo => string.Equals(photo.DevicePath, devicePath, StringComparison.OrdinalIgnoreCase));
         }
 
         public void Dispose()
@@ -955,8 +956,9 @@ namespace MediaExplorer.Services
 
         /// <summary>
         /// Catalogs folders in order until enough matching items are held, the
-        /// date window is passed, or the roll ends. A folder that was left part
-        /// way through is picked up where it stopped.
+        /// date window is passed, or the roll ends. A folder lists its files
+        /// oldest first, so each is read to its end before the pages count it;
+        /// one left part way through by a cancel is picked up where it stopped.
         /// </summary>
         private void AppendUntil(
             MediaDevice device, int needed, MediaTypeFilter filter, CaptureWindow dates,
@@ -1011,7 +1013,6 @@ namespace MediaExplorer.Services
                                 int have = CountMatching(filter, dates);
                                 progress.Report(dates.HasBounds ? $"Scanning {month}… {have:N0} in range" : $"Found {have:N0} items...");
                             }
-                            if (CountMatching(filter, dates) >= needed) break;
                         }
                     }
                     more = CountMatching(filter, dates) < needed;
@@ -1398,7 +1399,7 @@ namespace MediaExplorer.Services
             if (bytes[0] == 0xFF && bytes[1] == 0xD8) return true;     // JPEG
             if (bytes[0] == 0x42 && bytes[1] == 0x4D) return true;     // BMP
             if (bytes[0] == 0x89 && bytes[1] == 0x50 && bytes[2] == 0x4E && bytes[3] == 0x47) return true; // PNG
-            return bytes[4] == 0x66 && bytes[5] == 0x74 && bytes[6] == 0x79 && bytes[7] == 0x70;            // HEIC/AVIF
+            return HeicBitmap.IsHeic(bytes) || bytes.Length >= 12 && System.Text.Encoding.ASCII.GetString(bytes, 4, 8) is "ftypavif" or "ftypavis"; // HEIC/AVIF, not a video's ftyp
         }
         private static readonly (MediaDeviceAccess access, MediaDeviceShare share, bool writable, string name)[] OpenAttempts =
         [
