@@ -64,13 +64,16 @@ public sealed class MediaFileTests
     {
         string folder = Directory.CreateTempSubdirectory("library").FullName;
         Directory.CreateDirectory(Path.Combine(folder, "2024"));
-        foreach (string name in new[] { "a.JPG", "2024/b.mov", "._a.JPG", "notes.txt" })
+        foreach (string name in new[] { "2024-03-05 a.JPG", "2024/b.mov", "._a.JPG", "notes.txt" })
             File.WriteAllBytes(Path.Combine(folder, name), [1, 2, 3]);
 
         var all = LocalLibrary.List(folder, recursive: true).OrderBy(photo => photo.FileName).ToList();
-        Assert.Equal([("a.JPG", MediaKind.Image), ("b.mov", MediaKind.Video)], all.Select(photo => (photo.FileName, photo.Kind)));
+        Assert.Equal([("2024-03-05 a.JPG", MediaKind.Image), ("b.mov", MediaKind.Video)], all.Select(photo => (photo.FileName, photo.Kind)));
         Assert.Equal(3UL, all[0].SizeBytes);
-        Assert.Equal(["a.JPG"], LocalLibrary.List(folder, recursive: false).Select(photo => photo.FileName));
+        // Headed by their folder; dated by a downloaded name's prefix, else by the last-write stamp.
+        Assert.Equal((Path.GetFileName(folder), new DateTime(2024, 3, 5)), (all[0].GroupHeader, all[0].CapturedAt));
+        Assert.Equal(("2024", File.GetLastWriteTime(Path.Combine(folder, "2024", "b.mov"))), (all[1].GroupHeader, all[1].CapturedAt));
+        Assert.Equal(["2024-03-05 a.JPG"], LocalLibrary.List(folder, recursive: false).Select(photo => photo.FileName));
         Assert.Empty(LocalLibrary.List(Path.Combine(folder, "gone"), recursive: true));
         Directory.Delete(folder, recursive: true);
     }

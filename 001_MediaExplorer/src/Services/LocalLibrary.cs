@@ -18,8 +18,9 @@ public static class LocalLibrary
     }
 
     /// <summary>
-    /// Every media file in the folder (and its subfolders when <paramref name="recursive"/>), dated by
-    /// the last-write stamp that a download sets to the capture time. A missing folder lists nothing.
+    /// Every media file in the folder (and its subfolders when <paramref name="recursive"/>), headed by
+    /// its folder and dated by the capture date its name or metadata gives, else by its last-write
+    /// stamp. A missing folder lists nothing.
     /// </summary>
     public static List<PhotoItem> List(string folder, bool recursive)
     {
@@ -37,9 +38,25 @@ public static class LocalLibrary
             string name = Path.GetFileName(path);
             if (name.StartsWith("._", StringComparison.Ordinal) || !MediaTypes.IsMedia(name)) continue;
             var info = new FileInfo(path);
-            photos.Add(new PhotoItem(path, name, info.LastWriteTime, (ulong)info.Length,
-                MediaTypes.IsVideo(name) ? MediaKind.Video : MediaKind.Image));
+            DateTime captured = CaptureDate.TryFromName(name, out DateTime named) ? named
+                : CaptureDate.TryRead(path, out DateTime read) ? read : info.LastWriteTime;
+            photos.Add(new PhotoItem(path, name, captured, (ulong)info.Length,
+                MediaTypes.IsVideo(name) ? MediaKind.Video : MediaKind.Image, Header(folder, path)));
         }
         return photos;
+    }
+
+    /// <summary>The group header for a local file: its folder relative to the root,
+    /// levels joined by " > ". A root-level file gets the root folder's name, so
+    /// nothing lands under an empty header.</summary>
+    public static string Header(string root, string path)
+    {
+        var folder = Path.GetDirectoryName(path) ?? root;
+        var relative = Path.GetRelativePath(root, folder);
+        if (string.IsNullOrWhiteSpace(relative) || relative == ".")
+            return new DirectoryInfo(root).Name;
+        var parts = relative.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar },
+            StringSplitOptions.RemoveEmptyEntries);
+        return string.Join(" > ", parts);
     }
 }

@@ -499,21 +499,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         _localScan.RemoveAll(item => string.Equals(item.DevicePath, path, StringComparison.OrdinalIgnoreCase));
         long displayLength = FolderVault.PlainLength(path) ?? new FileInfo(path).Length;
         _localScan.Add(new PhotoItem(path, Path.GetFileName(path), source.CapturedAt,
-            (ulong)Math.Max(0, displayLength), source.Kind, LocalHeader(path)));
-    }
-
-    /// <summary>The group header for a local file: its folder relative to the root,
-    /// levels joined by " > ". A root-level file gets the root folder's name, so
-    /// nothing lands under an empty header.</summary>
-    private string LocalHeader(string path)
-    {
-        var folder = Path.GetDirectoryName(path) ?? _localFolder;
-        var relative = Path.GetRelativePath(_localFolder, folder);
-        if (string.IsNullOrWhiteSpace(relative) || relative == ".")
-            return new DirectoryInfo(_localFolder).Name;
-        var parts = relative.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar },
-            StringSplitOptions.RemoveEmptyEntries);
-        return string.Join(" > ", parts);
+            (ulong)Math.Max(0, displayLength), source.Kind, LocalLibrary.Header(_localFolder, path)));
     }
 
     /// <summary>Shows the cached local scan again - filtered, arranged and paged -
