@@ -29,6 +29,8 @@ public sealed class MediaFileTests
         File.WriteAllBytes(source, heic);
         ImageConvert.Convert(source, target);
         Assert.Equal([0xFF, 0xD8], File.ReadAllBytes(target)[..2]);
+        Assert.True(GeoLocation.TryLocate(File.ReadAllBytes(target), out double latitude, out _)); // the HEIC's Exif came along
+        Assert.Equal(47.6062, latitude, 3);
         ImageConvert.Convert(source, Path.ChangeExtension(target, ".png"));
         Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], File.ReadAllBytes(Path.ChangeExtension(target, ".png"))[..4]);
         Directory.Delete(folder, recursive: true);

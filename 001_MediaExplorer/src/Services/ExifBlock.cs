@@ -55,6 +55,10 @@ internal sealed class ExifBlock
     public ushort? Short(long ifd, ushort tag)
         => Entry(ifd, tag, out ushort type, out _, out long at) && type == 3 ? (ushort)U16(at) : null;
 
+    /// <summary>Where a SHORT tag's value sits in the bytes, so it can be written in place.</summary>
+    public long? ShortAt(long ifd, ushort tag)
+        => Entry(ifd, tag, out ushort type, out _, out long at) && type == 3 ? _start + at : null;
+
     /// <summary>An offset to a sub-IFD, such as the GPS IFD (tag 0x8825).</summary>
     public long? Pointer(long ifd, ushort tag)
         => Entry(ifd, tag, out ushort type, out _, out long at) && type is 4 or 13 ? U32(at) : null;

@@ -40,12 +40,14 @@ internal static class HeicBitmap
     }
 
     /// <summary>
-    /// Writes the HEIC photo at <paramref name="sourcePath"/> to <paramref name="destPath"/>: a JPEG, or a
-    /// PNG or GIF when the destination's extension asks for one.
+    /// Writes the HEIC photo at <paramref name="sourcePath"/> to <paramref name="destPath"/>: a JPEG that
+    /// keeps the photo's Exif (its GPS among it), or a PNG or GIF when the destination's extension asks
+    /// for one.
     /// </summary>
     public static void ConvertFile(string sourcePath, string destPath)
     {
-        BitmapSource image = Decode(File.ReadAllBytes(sourcePath), 0, false);
+        byte[] heic = File.ReadAllBytes(sourcePath);
+        BitmapSource image = Decode(heic, 0, false);
         BitmapEncoder encoder = Path.GetExtension(destPath).ToLowerInvariant() switch
         {
             ".png" => new PngBitmapEncoder(),
@@ -53,9 +55,30 @@ internal static class HeicBitmap
             _ => new JpegBitmapEncoder { QualityLevel = 92 },
         };
         encoder.Frames.Add(BitmapFrame.Create(image));
-        using FileStream output = File.Create(destPath);
+        using var output = new MemoryStream();
         encoder.Save(output);
+        byte[] written = output.ToArray(), exif = encoder is JpegBitmapEncoder ? ExifSegment(heic) : [];
+        File.WriteAllBytes(destPath, [.. written.AsSpan(0, 2), .. exif, .. written.AsSpan(2)]); // right after the JPEG's start marker
     }
+
+    // The primary image's Exif as a JPEG APP1 segment; empty when it has none or it outgrows one. The
+    // block leads with a four-byte offset to its TIFF header. The pixels are written turned upright
+    // already, so the copy's orientation says "as shot".
+    private static byte[] ExifSegment(byte[] bytes)
+        => WithPrimary(bytes, handle =>
+        {
+            uint[] ids = new uint[1];
+            if (Native.heif_image_handle_get_list_of_metadata_block_IDs(handle, "Exif", ids, 1) < 1) return [];
+            byte[] block = new byte[(int)Native.heif_image_handle_get_metadata_size(handle, ids[0])];
+            Check(Native.heif_image_handle_get_metadata(handle, ids[0], block));
+            int start = block.Length > 4 ? 4 + System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(block) : -1;
+            int length = block.Length - start + 8; // counts itself and "Exif\0\0"
+            if (start < 4 || start >= block.Length || length > 0xFFFF) return [];
+            byte[] segment = [0xFF, 0xE1, (byte)(length >> 8), (byte)length, .. "Exif\0\0"u8, .. block.AsSpan(start)];
+            if (ExifBlock.Find(segment) is { } exif && exif.ShortAt(exif.FirstIfd, 0x0112) is long at)
+                (segment[at], segment[at + 1]) = segment[10] == 'I' ? ((byte)1, (byte)0) : ((byte)0, (byte)1);
+            return segment;
+        });
 
     private static (byte[] Pixels, int Width, int Height) DecodeRgb(byte[] bytes, int decodePixelWidth, bool ignoreTransformations)
         => WithPrimary(bytes, handle =>
@@ -177,5 +200,8 @@ internal static class HeicBitmap
         [DllImport(Library)] public static extern int heif_image_get_height(IntPtr image, int channel);
         [DllImport(Library)] public static extern IntPtr heif_image_get_plane_readonly(IntPtr image, int channel, out int stride);
         [DllImport(Library)] public static extern void heif_image_release(IntPtr image);
+        [DllImport(Library)] public static extern int heif_image_handle_get_list_of_metadata_block_IDs(IntPtr handle, string typeFilter, uint[] ids, int count);
+        [DllImport(Library)] public static extern nuint heif_image_handle_get_metadata_size(IntPtr handle, uint id);
+        [DllImport(Library)] public static extern HeifError heif_image_handle_get_metadata(IntPtr handle, uint id, byte[] data);
     }
 }
