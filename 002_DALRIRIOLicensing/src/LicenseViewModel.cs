@@ -123,6 +123,8 @@ public sealed class LicenseViewModel : ObservableObject
     private bool _addressValidated;
     private decimal _taxAmount;
     private decimal _taxRate;
+    // Counts tax lookups and address changes, so a lookup that an edit overtook is dropped.
+    private int _taxLookup;
     private bool _hiddenMenuOpen;
     /// <summary>
     /// Kept so a second ShowCallLog call brings the open window forward instead of opening another.
@@ -1161,6 +1163,7 @@ public sealed class LicenseViewModel : ObservableObject
     /// </summary>
     private void InvalidateAddress()
     {
+        _taxLookup++;
         AddressValidated = false;
         _taxRate = 0;
         TaxAmount = 0;
@@ -1190,7 +1193,8 @@ public sealed class LicenseViewModel : ObservableObject
 
     /// <summary>
     /// Runs the tax lookup on a worker thread and then, back on the UI thread, stores the
-    /// validation result, tax and rate, and rebuilds the request code with them.
+    /// validation result, tax and rate, and rebuilds the request code with them; a result that an
+    /// address change overtook is dropped.
     /// </summary>
     private async Task ValidateAddressAsync()
     {
@@ -1203,7 +1207,10 @@ public sealed class LicenseViewModel : ObservableObject
         TaxMessage = "Validating address and calculating tax…";
         // Cleared before the lookup so payment stays disabled while the result is pending.
         AddressValidated = false;
+        var lookup = ++_taxLookup;
         var result = await Task.Run(() => LicenseManagerClient.CalculateTax(BuildCustomerInfo()));
+        if (lookup != _taxLookup)
+            return;
         AddressValidated = result.Ok;
         // A failed lookup zeroes tax and rate, so the total falls back to the bare price.
         TaxAmount = result.Ok ? result.Tax : 0m;
@@ -2336,6 +2343,8 @@ public sealed class LicenseViewModel : ObservableObject
             return;
         }
 
+        // The started process is released on every way out of the wait below.
+        using var startedBrowser = paymentWindow;
         ApplySucceeded = true;
         ApplyMessage = "Complete payment in your browser. This window will apply the license when Stripe confirms it.";
 
@@ -2491,7 +2500,7 @@ public sealed class LicenseViewModel : ObservableObject
 
     /// <summary>
     /// Kills the process tree of every browser process carrying the marker, ignoring errors, then
-    /// closes the process started directly.
+    /// closes the process started directly and deletes the marker's temp profile folder.
     /// </summary>
     private static void ClosePaymentBrowsers(string? profileMarker, Process? started)
     {
@@ -2515,6 +2524,16 @@ public sealed class LicenseViewModel : ObservableObject
         }
 
         ClosePaymentWindow(started);
+        if (!string.IsNullOrEmpty(profileMarker))
+        {
+            try
+            {
+                Directory.Delete(Path.Combine(Path.GetTempPath(), profileMarker), recursive: true);
+            }
+            catch
+            {
+            }
+        }
     }
 
     /// <summary>

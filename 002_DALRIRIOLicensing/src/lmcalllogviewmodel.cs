@@ -82,7 +82,7 @@ public sealed class LmCallLogViewModel : ObservableObject, IDisposable
                 Csv(entry.Detail)));
         }
 
-        File.WriteAllText(dialog.FileName, "\uFEFF" + string.Join("\r\n", lines), Encoding.UTF8);
+        File.WriteAllText(dialog.FileName, string.Join("\r\n", lines), Encoding.UTF8);
     }
 
     /// <summary>
