@@ -62,6 +62,7 @@ public partial class SyncHistoryWindow : Window
         _live = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         _live.Tick += (_, _) => AppendLive();
         _live.Start();
+        Closed += (_, _) => _live.Stop();
     }
 
     /// <summary>Switching to the detail tab (index 1) rebuilds the detail for the selected row or the

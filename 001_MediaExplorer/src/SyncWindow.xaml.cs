@@ -17,7 +17,7 @@ public partial class SyncWindow : Window
     private readonly Func<LibraryMap, CancellationToken, Task<int>> _countNew;
     private readonly Func<LibraryMap, CancellationToken, Task<IReadOnlyList<PhotoItem>>> _listNew;
     private readonly Func<string, LibraryMap> _switchFolder;
-    private readonly LibraryMap _map;
+    private LibraryMap _map;
     private readonly bool _deviceConnected;
     private readonly CancellationTokenSource _countCancellation = new();
 
@@ -43,7 +43,7 @@ public partial class SyncWindow : Window
         _deviceConnected = deviceConnected;
 
         _folder = map.Folder;
-        _enabled = map.SyncEnabled && deviceConnected;
+        _enabled = map.SyncEnabled;
         _frequency = map.Frequency;
         _media = map.Media;
         InitializeComponent();
@@ -247,6 +247,7 @@ public partial class SyncWindow : Window
         }
 
         var map = _switchFolder(path.Trim());
+        _map = map;
         _folder = string.IsNullOrWhiteSpace(map.Folder) ? path.Trim() : map.Folder;
         _enabled = map.SyncEnabled;
         _frequency = map.Frequency;
