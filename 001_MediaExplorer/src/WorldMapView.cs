@@ -159,6 +159,7 @@ public sealed class WorldMapView : FrameworkElement
         base.OnMouseLeave(e);
         if (_hover == null) return;
         _hover = null;
+        Cursor = Cursors.SizeAll;
         PinHovered?.Invoke(null, default);
         InvalidateVisual();
     }

@@ -62,6 +62,31 @@ public sealed class MediaFileTests
     }
 
     [Fact]
+    public void A_video_poster_with_an_Exif_preview_comes_out_whole()
+    {
+        // The poster's APP1 holds a small preview JPEG whose end marker lies past the first 2 KB.
+        byte[] preview = [0xFF, 0xD8, 0xFF, 0xDB, 0, 4, 0, 0, 0xFF, 0xD9];
+        byte[] app1 = [.. "Exif\0\0"u8, .. new byte[2500], .. preview];
+        byte[] poster = [0xFF, 0xD8, 0xFF, 0xE1, (byte)((app1.Length + 2) >> 8), (byte)(app1.Length + 2), .. app1,
+                         0xFF, 0xDA, 0, 2, .. Enumerable.Repeat((byte)0x11, 100), 0xFF, 0xD9];
+        byte[] data = [0, 0, (byte)((poster.Length + 16) >> 8), (byte)(poster.Length + 16), .. "data"u8, 0, 0, 0, 13, 0, 0, 0, 0, .. poster];
+        byte[] movie = [0, 0, (byte)((data.Length + 8) >> 8), (byte)(data.Length + 8), .. "covr"u8, .. data];
+        Assert.Equal(poster, VideoPoster.Find(movie));
+    }
+
+    [Fact]
+    public void A_purged_thumbnail_stays_gone_when_its_orientation_arrives()
+    {
+        var photo = new PhotoItem("o1", "IMG_0001.JPG", new DateTime(2024, 3, 5), 1, MediaKind.Image);
+        var image = System.Windows.Media.Imaging.BitmapSource.Create(2, 1, 96, 96, System.Windows.Media.PixelFormats.Rgb24, null, new byte[6], 6);
+        Assert.True(photo.TrySetThumbnail(photo.BeginLoad(2), image, 2, 1));
+        photo.Retain();
+        photo.ReleaseUse();
+        photo.ApplyOrientation(6);
+        Assert.Null(photo.Thumbnail);
+    }
+
+    [Fact]
     public void The_local_library_lists_its_photos_and_videos()
     {
         string folder = Directory.CreateTempSubdirectory("library").FullName;

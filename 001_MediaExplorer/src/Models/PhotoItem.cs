@@ -154,6 +154,7 @@ public partial class PhotoItem : ObservableObject
     {
         _generation++;
         _inflightWidth = 0; _failedWidth = 0; _loadedPixelWidth = 0;
+        _baseImage = null;
         Thumbnail = null;
     }
 }

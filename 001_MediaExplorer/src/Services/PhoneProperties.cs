@@ -208,6 +208,7 @@ internal static class PhoneProperties
                 case 21: // VT_UI8
                     return Convert.ToUInt64(variantType.GetField("ulongVal")?.GetValue(variant) ?? 0UL).ToString("N0");
                 case 4:  // VT_R4
+                    return BitConverter.Int32BitsToSingle(Int("intVal")).ToString("0.###");
                 case 5:  // VT_R8
                     return Double("dateVal").ToString("0.###");
 

@@ -77,10 +77,12 @@ public static class RecycleBin
 
     private static string OriginalPath(dynamic item)
     {
-        string? name;
-        try { name = (string)item.Name; }
+        string? name, extension;
+        try { name = (string)item.Name; extension = Path.GetExtension((string)item.Path); }
         catch (Exception) { return ""; }
         if (string.IsNullOrWhiteSpace(name)) return "";
+        // The shown name drops a known extension when Explorer hides them; the bin's $R file keeps it.
+        if (!string.IsNullOrEmpty(extension) && !name.EndsWith(extension, StringComparison.OrdinalIgnoreCase)) name += extension;
 
         string? deletedFrom = null;
         try

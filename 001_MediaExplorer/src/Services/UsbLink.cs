@@ -119,13 +119,13 @@ public static class UsbLink
         private static readonly System.Guid HubInterface = new("f18a0e88-c30c-11d0-8815-00a0c906bed8");
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        private static extern nint SetupDiGetClassDevs(System.Guid classGuid, string enumerator, nint hwndParent, uint flags);
+        private static extern nint SetupDiGetClassDevs(in System.Guid classGuid, string enumerator, nint hwndParent, uint flags);
 
         [DllImport("setupapi.dll", SetLastError = true)]
         private static extern bool SetupDiEnumDeviceInfo(nint handle, uint index, ref SpDeviceInfoData info);
 
         [DllImport("setupapi.dll", SetLastError = true)]
-        private static extern bool SetupDiEnumDeviceInterfaces(nint handle, ref SpDeviceInfoData info, System.Guid classGuid, uint memberIndex, ref SpDeviceInterfaceData data);
+        private static extern bool SetupDiEnumDeviceInterfaces(nint handle, ref SpDeviceInfoData info, in System.Guid classGuid, uint memberIndex, ref SpDeviceInterfaceData data);
 
         [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool SetupDiGetDeviceInterfaceDetail(nint handle, ref SpDeviceInterfaceData data, nint detail, int detailSize, ref int required, nint info);
@@ -268,7 +268,7 @@ public static class UsbLink
                     }
 
                     var result = Marshal.PtrToStructure<ConnectionInfo>(buffer);
-                    if (result.ConnectionStatus != 1)
+                    if (result.ConnectionStatus != 1 || result.IdVendor != 0x05AC)
                     {
                         return null;
                     }

@@ -120,7 +120,11 @@ internal static class VideoPoster
             // A poster starts with a real JPEG header and ends within a realistic size; a tiny match is
             // stray bytes, so the scan moves on to the next header.
             int limit = Math.Min(bytes.Length - 1, i + 1_500_000);
-            for (int j = i + 4; j < limit; j++)
+            // The end marker is looked for past the APPn segments, which can hold an embedded preview JPEG.
+            int start = i + 2;
+            while (start + 3 < limit && bytes[start] == 0xff && bytes[start + 1] is >= 0xe0 and <= 0xef)
+                start += 2 + (bytes[start + 2] << 8 | bytes[start + 3]);
+            for (int j = start; j < limit; j++)
             {
                 if (bytes[j] != 0xff || bytes[j + 1] != 0xd9) continue;
                 int size = j + 2 - i;
