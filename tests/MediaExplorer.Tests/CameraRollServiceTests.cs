@@ -113,6 +113,13 @@ public sealed class CameraRollServiceTests : IDisposable
 
         (int photos, int videos) = await _service.CountRollAsync(id);
         Assert.Equal((8, 4), (photos, videos));
+
+        // After a reset the prefetch may catalogue the roll first; the next page load keeps what it read.
+        _service.ForgetRoll();
+        await _service.PrefetchNextPageAsync(id, 10, MediaTypeFilter.Both, CaptureWindow.All, 0, new Progress<string>(), CancellationToken.None);
+        var reports = new List<string>();
+        await _service.LoadCameraRollAsync(id, 0, 10, MediaTypeFilter.Both, CaptureWindow.All, new Recorder<string>(reports), CancellationToken.None);
+        Assert.DoesNotContain(reports, text => text.StartsWith("Reading"));
     }
 
     [Fact]
@@ -131,7 +138,7 @@ public sealed class CameraRollServiceTests : IDisposable
         string destination = Path.Combine(_root, "copy.heic");
         var reported = new List<long>();
 
-        long copied = await _service.CopyFileAsync(photo.DevicePath, destination, photo.SizeBytes, new Recorder(reported), CancellationToken.None);
+        long copied = await _service.CopyFileAsync(photo.DevicePath, destination, photo.SizeBytes, new Recorder<long>(reported), CancellationToken.None);
 
         Assert.Equal(File.ReadAllBytes(Path.Combine(_dcim, "101APPLE", "IMG_0011.HEIC")), File.ReadAllBytes(destination));
         Assert.Equal((long)photo.SizeBytes, copied);
@@ -145,7 +152,7 @@ public sealed class CameraRollServiceTests : IDisposable
         PhotoItem photo = (await PageAsync(0)).Photos[1];
         string destination = Path.Combine(_root, "cancelled.heic");
         using var cancel = new CancellationTokenSource();
-        var progress = new Recorder([], cancel.Cancel);
+        var progress = new Recorder<long>([], cancel.Cancel);
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
             _service.CopyFileAsync(photo.DevicePath, destination, photo.SizeBytes, progress, cancel.Token));
@@ -176,9 +183,9 @@ public sealed class CameraRollServiceTests : IDisposable
     }
 
     /// <summary>Records each report as it is made; Progress&lt;T&gt; would post them later.</summary>
-    private sealed class Recorder(List<long> reports, Action? onReport = null) : IProgress<long>
+    private sealed class Recorder<T>(List<T> reports, Action? onReport = null) : IProgress<T>
     {
-        public void Report(long value)
+        public void Report(T value)
         {
             reports.Add(value);
             onReport?.Invoke();

@@ -182,9 +182,14 @@ namespace MediaExplorer.Services
 
         public void DropCached(string devicePath)
         {
-            _indexPaths.Remove(devicePath);
-            _index.RemoveAll(photo => string.Equals(photo.DevicePath, devicePath, StringComparison.OrdinalIgnoreCase));
-            _fullCatalog?.RemoveAll(photo => string.Equals(photo.DevicePath, devicePath, StringComparison.OrdinalIgnoreCase));
+            // The device thread owns the index and may be walking or growing it right now.
+            _thread.InvokeAsync<bool>(_ =>
+            {
+                _indexPaths.Remove(devicePath);
+                _index.RemoveAll(photo => string.Equals(photo.DevicePath, devicePath, StringComparison.OrdinalIgnoreCase));
+                _fullCatalog?.RemoveAll(photo => string.Equals(photo.DevicePath, devicePath, StringComparison.OrdinalIgnoreCase));
+                return true;
+            });
         }
 
         public void Dispose()
@@ -854,7 +859,7 @@ namespace MediaExplorer.Services
             bool capped = maxItems > 0 && count >= maxItems;
             int? filterPageCount = complete ? rankedPageCount : null;
             if (filterPageCount is int pages)
-                progress.Report($"Loading Page {rankedPageCount} of {pages}...");
+                progress.Report($"Loading Page {Math.Min(rankedPage, pages)} of {pages}...");
 
             return new PrefetchStep(rankedPage, filterPageCount, count, complete || capped);
         }
@@ -896,6 +901,7 @@ namespace MediaExplorer.Services
             months.Sort((left, right) => FolderRank(right.Name).CompareTo(FolderRank(left.Name)));
             if (!_newestFirst) months.Reverse();
             _monthPaths.AddRange(months.Select(folder => folder.FullName));
+            _indexDeviceId = _connectedId; // the roll is this device's, whichever job began it
             AppLog.Write($"Photo folders: {string.Join(", ", months.Select(folder => folder.Name))}");
             return true;
         }

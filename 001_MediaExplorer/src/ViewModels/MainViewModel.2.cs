@@ -224,7 +224,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>Whether every tile on the current page is ticked — what the button's label asks when there is nothing ticked yet.</summary>
-    public bool AllOnDisplaySelected => Photos.Count > 0 && SelectionCount == Photos.Count;
+    public bool AllOnDisplaySelected => Photos.Count > 0 && Photos.All(photo => photo.IsSelected);
 
     public async Task RequestThumbnailAsync(PhotoItem photo, int pixelWidth)
     {

@@ -200,7 +200,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
             if (!_catalogComplete && !IsDeleting) { StartPrefetch(version); }
             return;
         }
-        if (_factsWarmup is not null) { return; }
+        if (_factsWarmup is not null)
+        {
+            // The running warm-up prefetches only for the load that began it; this load begins again once it ends.
+            _ = _factsWarmup.ContinueWith(_ => { if (version == _loadVersion) { BeginDeviceInfo(device, version); } }, TaskScheduler.FromCurrentSynchronizationContext());
+            return;
+        }
         _factsWarmup = WarmDeviceInfoAsync(device, version);
     }
 
