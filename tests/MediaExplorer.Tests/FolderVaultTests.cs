@@ -1,9 +1,13 @@
+using System.Runtime.Loader;
+using System.Security.Cryptography;
+using System.Text;
+using MediaExplorer.Models;
 using MediaExplorer.Services;
 using Xunit;
 
 namespace MediaExplorer.Tests;
 
-/// <summary>FolderVault on a temporary folder; the app data (key list, tag files) goes to a temporary folder too.</summary>
+/// <summary>FolderVault on a temporary folder; the app data (key list, tag files, sync history) goes to a temporary folder too.</summary>
 public sealed class FolderVaultTests : IDisposable
 {
     private const string Password = "correct horse battery staple";
@@ -44,6 +48,18 @@ public sealed class FolderVaultTests : IDisposable
     }
 
     private Dictionary<string, byte[]> Snapshot() => _originals.Keys.ToDictionary(path => path, File.ReadAllBytes);
+
+    private static string AppFile(params string[] names) =>
+        Path.Combine([Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MediaExplorer", .. names]);
+
+    // The folder's sealed tag file, named by the hash of its path.
+    private string SealedTags => AppFile("tags", Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(_folder))).ToLowerInvariant() + ".bmaenc");
+
+    // Runs the action while another program holds the file open.
+    private static void WhileBusy(string file, Action action)
+    {
+        using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None)) action();
+    }
 
     [Fact]
     public void TurningOnEncryptsEveryFileAndReadsBackOnlyWhileUnlocked()
@@ -156,5 +172,69 @@ public sealed class FolderVaultTests : IDisposable
 
         MediaTagStore.RemoveTag(items[0], "trip");
         Assert.Equal([items[1]], items.Where(item => MediaTagStore.HasTag(item, "trip")));
+    }
+
+    [Fact]
+    public void RenamedTagStaysOnItsItems()
+    {
+        var item = Path.Combine(_folder, "a.jpg");
+        MediaTagStore.SetTags(item, ["dunes", "sunset"]);
+
+        MediaTagStore.RenameTag("dunes", "sand");
+
+        Assert.Equal(["sand", "sunset"], MediaTagStore.GetTags(item));
+    }
+
+    [Fact]
+    public void TagFileBusyAtStartIsNotOverwrittenByTheNextTag()
+    {
+        MediaTagStore.AddTag(Path.Combine(_folder, "a.jpg"), "harbour");
+        // A second copy of the store, as at the app's next start.
+        var store = new AssemblyLoadContext("next start").LoadFromAssemblyPath(typeof(MediaTagStore).Assembly.Location)
+            .GetType(typeof(MediaTagStore).FullName!)!;
+
+        WhileBusy(AppFile("tags.json"), () => store.GetMethod("HasAnyTags")!.Invoke(null, [_folder]));
+        store.GetMethod("AddTag")!.Invoke(null, [Path.Combine(_folder, "c.mov"), "pier"]);
+
+        Assert.Contains("harbour", File.ReadAllText(AppFile("tags.json")));
+    }
+
+    [Fact]
+    public void SealedTagsBusyAtUnlockSurviveTheNextLock()
+    {
+        TurnOn();
+        var item = _folder + "\\a.jpg";
+        MediaTagStore.AddTag(item, "beach");
+        FolderVault.Lock();
+
+        WhileBusy(SealedTags, () => FolderVault.Unlock(_folder, Password));
+        FolderVault.Lock();
+        FolderVault.Unlock(_folder, Password);
+
+        Assert.Equal(["beach"], MediaTagStore.GetTags(item));
+    }
+
+    [Fact]
+    public void SealedTagsBusyWhenTurningOffAreNotDeleted()
+    {
+        TurnOn();
+        MediaTagStore.AddTag(_folder + "\\a.jpg", "beach");
+        FolderVault.Lock();
+
+        WhileBusy(SealedTags, () => FolderVault.Disable(_folder, Password, null));
+
+        Assert.True(File.Exists(SealedTags));
+    }
+
+    [Fact]
+    public void SyncHistoryCutShortIsNotOverwrittenByTheNextRun()
+    {
+        SyncHistoryStore.Append(new SyncHistoryEntry { DeviceName = "Anna's iPhone" });
+        var cut = File.ReadAllText(AppFile("sync-history.json"))[..^5];
+        File.WriteAllText(AppFile("sync-history.json"), cut);
+
+        SyncHistoryStore.Append(new SyncHistoryEntry { DeviceName = "Ben's iPhone" });
+
+        Assert.Equal(cut, File.ReadAllText(AppFile("sync-history.json")));
     }
 }

@@ -18,6 +18,7 @@ public static class MediaTagStore
     private static readonly HashSet<string> _open = new(StringComparer.OrdinalIgnoreCase);
 
     private static TagDocument? _doc;
+    private static bool _loadFailed;
 
     private static string StorePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
@@ -198,7 +199,7 @@ public static class MediaTagStore
             foreach (var item in _doc!.Items.ToList())
             {
                 var changed = false;
-                var tags = item.Value;
+                var tags = item.Value.ToList();
                 for (var i = 0; i < tags.Count; i++)
                 {
                     if (!string.Equals(tags[i], oldTag, StringComparison.OrdinalIgnoreCase)) continue;
@@ -257,6 +258,8 @@ public static class MediaTagStore
             var home = Normalize(folder);
             if (!_open.Add(home)) return;
             var loaded = ReadSealed(home);
+            // A sealed file that can't be read leaves the folder closed, so no save writes over it.
+            if (loaded == null && File.Exists(SealedPath(home))) _open.Remove(home);
             if (loaded == null) return;
             var doc = _doc!;
             foreach (var pair in loaded.Items) doc.Items[pair.Key] = pair.Value;
@@ -298,6 +301,7 @@ public static class MediaTagStore
             if (!_open.Contains(home))
             {
                 var loaded = ReadSealed(home);
+                if (loaded == null && File.Exists(SealedPath(home))) return;
                 if (loaded != null)
                 {
                     var doc = _doc!;
@@ -306,7 +310,7 @@ public static class MediaTagStore
                 }
             }
             _open.Remove(home);
-            DeleteSealed(home);
+            if (!_loadFailed) DeleteSealed(home);
             Save();
         }
     }
@@ -423,6 +427,7 @@ public static class MediaTagStore
         catch (Exception ex)
         {
             AppLog.Write("Couldn't load media tags: " + ex.Message);
+            _loadFailed = true;
         }
         HideLockedFolders();
     }
@@ -474,6 +479,8 @@ public static class MediaTagStore
 
     private static void Save()
     {
+        // A tag file that couldn't be read is kept as it is, not written over with what this session has.
+        if (_loadFailed) return;
         try
         {
             var shared = new TagDocument();

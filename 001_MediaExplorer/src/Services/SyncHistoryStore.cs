@@ -23,7 +23,7 @@ public static class SyncHistoryStore
     {
         lock (Gate)
         {
-            return Read();
+            return Read() ?? Array.Empty<SyncHistoryEntry>();
         }
     }
 
@@ -31,7 +31,9 @@ public static class SyncHistoryStore
     {
         lock (Gate)
         {
-            var items = Read().ToList();
+            // An unreadable file is kept, not replaced by this entry alone.
+            var items = Read()?.ToList();
+            if (items == null) return;
             items.Insert(0, entry);
             if (items.Count > 500)
             {
@@ -83,7 +85,7 @@ public static class SyncHistoryStore
         File.WriteAllText(file, xml.ToString(), Encoding.UTF8);
     }
 
-    private static IReadOnlyList<SyncHistoryEntry> Read()
+    private static IReadOnlyList<SyncHistoryEntry>? Read()
     {
         try
         {
@@ -98,7 +100,7 @@ public static class SyncHistoryStore
         catch (Exception ex)
         {
             AppLog.Write($"Sync history could not be read: {ex.Message}");
-            return Array.Empty<SyncHistoryEntry>();
+            return null;
         }
     }
 
