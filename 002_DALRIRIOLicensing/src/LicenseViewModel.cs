@@ -100,13 +100,13 @@ public sealed class LicenseViewModel : ObservableObject
     private string _city = string.Empty;
     private string _state = string.Empty;
     private string _zip = string.Empty;
-    private string _country = "United States";
+    private string _country = PostalRegions.DefaultCountry;
     /// <summary>
     /// Seeded with the region list for the default country so the state picker is filled before the
     /// user changes Country.
     /// </summary>
     private ObservableCollection<RegionOption> _stateChoices =
-        new ObservableCollection<RegionOption>(PostalRegions.RegionsFor("United States"));
+        new ObservableCollection<RegionOption>(PostalRegions.RegionsFor(PostalRegions.DefaultCountry));
     private string _taxMessage = "Enter your address, then validate it.";
     /// <summary>
     /// Fallback prices shown until LoadPublishedPrices replaces each one with a positive published
@@ -789,7 +789,7 @@ public sealed class LicenseViewModel : ObservableObject
         {
             // Blank input falls back to "United States"; other input is trimmed, so " Canada " and
             // "Canada" are the same value.
-            var country = string.IsNullOrWhiteSpace(value) ? "United States" : value.Trim();
+            var country = string.IsNullOrWhiteSpace(value) ? PostalRegions.DefaultCountry : value.Trim();
             if (!SetProperty(ref _country, country))
                 return;
 
@@ -824,7 +824,7 @@ public sealed class LicenseViewModel : ObservableObject
         "Australia" => "State:",
         _ => ShowStateList ? "State:" : "State / region:"
     };
-    public string ZipLabel => string.Equals(Country, "United States", StringComparison.OrdinalIgnoreCase)
+    public string ZipLabel => string.Equals(Country, PostalRegions.DefaultCountry, StringComparison.OrdinalIgnoreCase)
         ? "ZIP:"
         : "Postal code:";
 
@@ -942,7 +942,7 @@ public sealed class LicenseViewModel : ObservableObject
     public string ZipValidationMessage
         => string.IsNullOrWhiteSpace(Zip) || PostalRegions.IsValidPostalCode(Country, Zip)
             ? string.Empty
-            : string.Equals(Country, "United States", StringComparison.OrdinalIgnoreCase)
+            : string.Equals(Country, PostalRegions.DefaultCountry, StringComparison.OrdinalIgnoreCase)
                 ? "Enter a 5-digit ZIP code."
                 : "Enter a valid postal code.";
     public bool ShowZipValidation => ZipValidationMessage.Length > 0;
@@ -1590,7 +1590,7 @@ public sealed class LicenseViewModel : ObservableObject
         var savedCountry = ReadUserInfo("country");
         // Country is set before State because the Country setter clears any state not listed for
         // the new country.
-        Country = string.IsNullOrWhiteSpace(savedCountry) ? "United States" : savedCountry;
+        Country = string.IsNullOrWhiteSpace(savedCountry) ? PostalRegions.DefaultCountry : savedCountry;
         State = PostalRegions.NormalizeRegion(Country, ReadUserInfo("state"));
         Zip = ReadUserInfo("zip");
         if (!IsStatusView)
