@@ -467,7 +467,7 @@ public sealed class LicenseViewModel : ObservableObject
     /// </summary>
     public string RequestTypeDescription => RequestKind switch
     {
-        LicenseKind.Trial or LicenseKind.SingleComputerFreeTrial => $"One free trial on this computer. When it ends, this computer needs a paid license.",
+        LicenseKind.Trial or LicenseKind.SingleComputerFreeTrial => "One free trial on this computer. When it ends, this computer needs a paid license.",
         LicenseKind.SingleComputerYear => "One computer for one year. Pay in this window. The license expires one year after it is issued.",
         LicenseKind.SingleComputerPerpetual => "One computer, with no expiration date. Pay in this window.",
         LicenseKind.SingleComputerTenPack => "One key for ten computers. Each computer stores that key. A computer is allowed while a seat is free, and refused when all ten are in use.",
