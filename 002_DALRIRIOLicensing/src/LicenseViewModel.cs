@@ -1340,7 +1340,7 @@ public sealed class LicenseViewModel : ObservableObject
 
         // Trial, ten-pack and site kinds still show the status view after they stop allowing use,
         // so their expired or seat-full text is visible.
-        var trialExpired = status.Kind is LicenseKind.Trial or LicenseKind.SingleComputerFreeTrial
+        var blockedShown = status.Kind is LicenseKind.Trial or LicenseKind.SingleComputerFreeTrial
                            or LicenseKind.SingleComputerTenPack
                            or LicenseKind.SiteLicense or LicenseKind.SiteLicenseOneYear
                            && !status.AllowsAppUse;
@@ -1348,7 +1348,7 @@ public sealed class LicenseViewModel : ObservableObject
         // a recognized license kind; for example, an expired one-year license goes to the request
         // view so a new license can be bought.
         var showStatus = !_reinstallMode
-                         && (status.AllowsAppUse || trialExpired)
+                         && (status.AllowsAppUse || blockedShown)
                          && status.Kind is LicenseKind.Trial or LicenseKind.SingleComputerFreeTrial
                          or LicenseKind.SingleComputerYear
                          or LicenseKind.SingleComputerPerpetual or LicenseKind.SiteLicense
@@ -1357,8 +1357,8 @@ public sealed class LicenseViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowLicenseCheckRequestId));
         // The status view builds its mail link from the installed kind, quoting the larger of the
         // requested and the service's seat counts.
-        if (showStatus && status.Kind is { } sk)
-            MailtoUri = LicenseCodec.BuildMailtoUri(ApplicationName, sk, RequestCode, _license.ApplicationVersion, Math.Max(SeatCount, _license.SiteSeatCount));
+        if (showStatus && status.Kind is { } installedKind)
+            MailtoUri = LicenseCodec.BuildMailtoUri(ApplicationName, installedKind, RequestCode, _license.ApplicationVersion, Math.Max(SeatCount, _license.SiteSeatCount));
 
         // In the request view only the caption and a possible maintenance message are updated; the
         // status lines stay as they were.

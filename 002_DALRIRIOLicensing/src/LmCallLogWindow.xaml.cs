@@ -187,7 +187,7 @@ public partial class LmCallLogWindow : Window
 
             using var command = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(
                 progId + @"\shell\open\command");
-            return ExtractQuotedPath(command?.GetValue(null) as string);
+            return ExtractExePath(command?.GetValue(null) as string);
         }
         catch
         {
@@ -200,7 +200,7 @@ public partial class LmCallLogWindow : Window
     /// Prefers a quoted path ending in .exe, so paths with spaces stay whole. Otherwise it takes
     /// the first space-free token ending in .exe, and anything else gives an empty string.
     /// </summary>
-    private static string ExtractQuotedPath(string? command)
+    private static string ExtractExePath(string? command)
     {
         if (string.IsNullOrWhiteSpace(command))
             return "";
