@@ -2625,8 +2625,7 @@ public sealed class LicenseViewModel : ObservableObject
     /// </summary>
     private static void BringLicenseWindowForward()
     {
-        var license = Application.Current?.Windows.OfType<LicenseWindow>().FirstOrDefault();
-        license?.BringToFront();
+        Application.Current?.Windows.OfType<LicenseWindow>().FirstOrDefault()?.BringToFront();
     }
 
     /// <summary>
