@@ -1497,7 +1497,7 @@ public sealed class LicenseViewModel : ObservableObject
                     ? "Single PC Trial (FREE)"
                     : "7-day Trial";
                 StatusAccentBrush = RedBrush;
-                StatusLine1 = AppendLicenseId(FormatTrialDaysRemaining(status.Remaining));
+                StatusLine1 = AppendLicenseId(FormatTrialRemaining(status.Remaining));
                 StatusLine2 = $"Trial started {purchaseText}. Expires {payload.ExpiresUtc?.ToLocalTime():d MMM yyyy h:mm tt}.";
                 ShowThankYou = false;
                 break;
@@ -1525,7 +1525,7 @@ public sealed class LicenseViewModel : ObservableObject
         return $"{used} {noun} assigned ({remaining} remaining)";
     }
 
-    private static string FormatTrialDaysRemaining(TimeSpan? remaining)
+    private static string FormatTrialRemaining(TimeSpan? remaining)
         => FormatPeriodRemaining("trial", remaining);
 
     /// <summary>
