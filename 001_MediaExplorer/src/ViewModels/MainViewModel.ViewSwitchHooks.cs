@@ -20,10 +20,6 @@ using MediaDevices;
 using MediaExplorer.Models;
 using MediaExplorer.Services;
 using Microsoft.Win32;
-using PlaybackStream = System.IO.FileStream;
-using WpfApp = System.Windows.Application;
-using WpfDragDrop = System.Windows.DragDrop;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace MediaExplorer.ViewModels;
 

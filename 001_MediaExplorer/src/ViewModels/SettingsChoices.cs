@@ -1,6 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using MediaDevices;
-
 namespace MediaExplorer.ViewModels;
 
 public readonly record struct RetentionChoice(int Days, string Label);
