@@ -308,9 +308,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         int max = HasDateFilter ? 0 : MaxPrefetch;
         if (max > 0 && _catalogCount >= max) { return; }
         _prefetchCancellation = new CancellationTokenSource();
-        int limit = max;
         CancellationToken token = _prefetchCancellation.Token;
-        _ = PrefetchAsync(SelectedDevice.Id, loadVersion, limit, token);
+        _ = PrefetchAsync(SelectedDevice.Id, loadVersion, max, token);
     }
 
     private async Task ShowCachedPageAsync(string deviceId)
@@ -465,8 +464,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             var all = ArrangeLocal(_localScan.Where(MatchesLocal));
             _catalogCount = all.Count;
             _catalogComplete = true;
-            int rawIndex = Math.Max(0, _pageIndex);
-            int start = rawIndex * PageSize;
+            int start = Math.Max(0, _pageIndex) * PageSize;
             if (start >= all.Count && all.Count > 0)
             {
                 _pageIndex = Math.Max(0, (all.Count - 1) / PageSize);

@@ -415,7 +415,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var choice = _prompts.AskDownload(
             estimate,
             selected,
-            (progress, token) => ListCatalogAsync(progress, token));
+            ListCatalogAsync);
         if (choice == null || choice.Items.Count == 0)
         {
             return Array.Empty<string>();

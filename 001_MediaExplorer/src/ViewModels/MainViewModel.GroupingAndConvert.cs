@@ -526,7 +526,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         CancelPrefetch();
         IsDownloading = true;
         var items = choice.Items.ToList();
-        ulong totalBytes = (ulong)items.Aggregate(0ul, (sum, item) => sum + item.SizeBytes);
+        ulong totalBytes = items.Aggregate(0ul, (sum, item) => sum + item.SizeBytes);
         var session = _prompts.BeginConvert(items.Count, totalBytes);
         var started = DateTime.Now;
         int saved = 0, deleted = 0;

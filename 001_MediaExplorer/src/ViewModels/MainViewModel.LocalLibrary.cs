@@ -73,10 +73,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
         ArmSyncTimer();
         if (changedFolder && IsLocalView)
         {
-            if (FolderVault.IsEnabled(_localFolder!) && !FolderVault.IsUnlocked(_localFolder!) &&
+            if (FolderVault.IsEnabled(_localFolder) && !FolderVault.IsUnlocked(_localFolder) &&
                 FolderVault.HasSessionPassword)
             {
-                _ = _prompts.TrySessionUnlockVault(_localFolder!, CompleteVaultUnlockAsync);
+                _ = _prompts.TrySessionUnlockVault(_localFolder, CompleteVaultUnlockAsync);
             }
             else
             {
@@ -113,7 +113,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var discard = new Progress<string>(_ => { });
         var catalog = await _camera.ListCatalogAsync(discard, cancellationToken);
         var window = new CaptureWindow(map.RangeFrom, map.RangeTo);
-        var folder = string.IsNullOrWhiteSpace(map.Folder) ? _localFolder! : map.Folder;
+        var folder = string.IsNullOrWhiteSpace(map.Folder) ? _localFolder : map.Folder;
         var localSizes = IndexLocalSizes(folder);
         return catalog
             .Where(photo => MatchesSync(photo, map.Media) &&
@@ -319,7 +319,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             }
             if (string.IsNullOrWhiteSpace(map.Folder))
             {
-                map.Folder = _localFolder!;
+                map.Folder = _localFolder;
             }
             return map;
         }
@@ -327,7 +327,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             DeviceId = SelectedDevice?.Id ?? "",
             DeviceName = string.IsNullOrWhiteSpace(SelectedDevice?.Name) ? "iPhone" : SelectedDevice.Name,
-            Folder = _localFolder!
+            Folder = _localFolder
         };
         _libraries.Add(map);
         return map;
@@ -350,7 +350,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             ShowLoadDialog = statusDialog;
             LoadDetail = "Loading...";
             MessageTitle = "Reading local folder";
-            MessageBody = _localFolder!;
+            MessageBody = _localFolder;
             if (statusDialog)
             {
                 PresentLoading();
@@ -367,7 +367,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         {
             if (!sameFolder)
             {
-                var scan = await Task.Run(() => LocalLibrary.List(_localFolder!, true), cancellationToken);
+                var scan = await Task.Run(() => LocalLibrary.List(_localFolder, true), cancellationToken);
                 if (version != _loadVersion)
                 {
                     return;
@@ -398,10 +398,10 @@ public partial class MainViewModel : ObservableObject, IDisposable
             QueueWarmOther();
             if (Photos.Count == 0)
             {
-                if (!Directory.Exists(_localFolder!))
+                if (!Directory.Exists(_localFolder))
                 {
                     MessageTitle = "Local folder is not on this PC yet";
-                    MessageBody = _localFolder!;
+                    MessageBody = _localFolder;
                 }
                 else
                 {
@@ -461,7 +461,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     // The number at the end of a photo's file name, or 0.
     private static int ImageNumber(PhotoItem photo)
     {
-        var stem = System.IO.Path.GetFileNameWithoutExtension(photo.FileName);
+        var stem = Path.GetFileNameWithoutExtension(photo.FileName);
         var cut = stem.Length;
         while (cut > 0 && char.IsDigit(stem[cut - 1]))
         {

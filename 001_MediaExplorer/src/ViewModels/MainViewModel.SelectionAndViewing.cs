@@ -558,7 +558,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (!NeedsVaultUnlock)
             return true;
 
-        Func<CancellationToken, Task> unlock = token => CompleteVaultUnlockAsync(token);
+        Func<CancellationToken, Task> unlock = CompleteVaultUnlockAsync;
         if (FolderVault.HasSessionPassword && _prompts.TrySessionUnlockVault(_localFolder, unlock))
             return true;
         return _prompts.AskUnlockVault(_localFolder, unlock);

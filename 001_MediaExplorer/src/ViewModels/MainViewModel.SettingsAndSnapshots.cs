@@ -807,7 +807,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         var map = FindOrCreateMap();
         // A new object is built, with a fresh copy of ExpandedFolders, so changes made by the
         // caller never reach the stored map; Folder comes from `_localFolder`.
-        var current = new LibraryMap
+        return new LibraryMap
         {
             DeviceId = map.DeviceId, DeviceName = map.DeviceName, Folder = _localFolder,
             SyncEnabled = map.SyncEnabled, Frequency = map.Frequency, Media = map.Media,
@@ -816,6 +816,5 @@ public partial class MainViewModel : ObservableObject, IDisposable
             LastSyncedUtc = map.LastSyncedUtc, SyncCompletedUtc = map.SyncCompletedUtc,
             ExpandedFolders = map.ExpandedFolders?.ToList() ?? [],
         };
-        return current;
     }
 }
