@@ -618,8 +618,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
         // Slashes become backslashes and the ends are trimmed so the path helpers can parse it:
         // /DCIM/100APPLE/IMG_1.JPG gives folder DCIM\100APPLE and name 100APPLE; IMG_1.JPG alone
         // has no folder and gives null.
-        var slash = devicePath.Replace('/', '\\').Trim('\\');
-        var folder = Path.GetDirectoryName(slash);
+        var path = devicePath.Replace('/', '\\').Trim('\\');
+        var folder = Path.GetDirectoryName(path);
         var name = string.IsNullOrWhiteSpace(folder) ? "" : Path.GetFileName(folder);
         if (string.IsNullOrWhiteSpace(name))
         {

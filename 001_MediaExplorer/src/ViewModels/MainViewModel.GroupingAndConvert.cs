@@ -542,7 +542,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 // When a stop is requested, every remaining file name is recorded as missed and
                 // the loop ends.
-                if (session.StopRequested) { canceled = true; missed.AddRange(items.Skip(i).Select(g => g.FileName)); break; }
+                if (session.StopRequested) { canceled = true; missed.AddRange(items.Skip(i).Select(photo => photo.FileName)); break; }
                 var item = items[i];
                 session.ReportItem(i + 1, items.Count, item.FileName);
                 string? temp = null;

@@ -44,12 +44,12 @@ public partial class MainViewModel : ObservableObject, IDisposable
             map.ClearBeforeSync = incoming.ClearBeforeSync;
             map.RangeFrom = incoming.RangeFrom?.Date;
             map.RangeTo = incoming.RangeTo?.Date;
-            if (map.RangeFrom is { } picked && map.RangeTo is { } returned &&
-                picked > returned)
+            if (map.RangeFrom is { } start && map.RangeTo is { } end &&
+                start > end)
             {
                 // A From day later than the To day is a reversed pair.
                 (map.RangeFrom, map.RangeTo) =
-                    (returned, picked); // flip the pair back
+                    (end, start); // flip the pair back
             }
         }
         if (!changedFolder && !string.IsNullOrWhiteSpace(incoming.Folder))

@@ -253,7 +253,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 if (FolderVault.IsEncrypted(photo.DevicePath))
                 {
                     bytes = photo.Kind == MediaKind.Video
-                        ? await Task.Run(() => { var t = FolderVault.Materialize(photo.DevicePath); try { return VideoThumbnail.Read(t, pixelWidth); } finally { FolderVault.DeleteTemp(t); } })
+                        ? await Task.Run(() => { var plain = FolderVault.Materialize(photo.DevicePath); try { return VideoThumbnail.Read(plain, pixelWidth); } finally { FolderVault.DeleteTemp(plain); } })
                         : await Task.Run(() => FolderVault.ReadAllBytes(photo.DevicePath));
                 }
                 else

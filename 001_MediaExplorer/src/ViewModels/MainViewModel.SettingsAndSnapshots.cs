@@ -437,8 +437,6 @@ public partial class MainViewModel : ObservableObject, IDisposable
         });
     }
 
-    // MARK: Listing
-
     /// <summary>Nothing is plugged in — say what to do and clear any leftover listing.</summary>
     private void ShowConnect()
     {
