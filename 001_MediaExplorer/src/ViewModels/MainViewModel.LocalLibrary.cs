@@ -491,8 +491,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     // nothing to a camera roll.
     private bool MatchesTag(PhotoItem photo)
         => !IsLocalView || string.IsNullOrWhiteSpace(TagFilter)
-            ? true
-            : MediaTagStore.HasTag(photo.DevicePath, TagFilter);
+            || MediaTagStore.HasTag(photo.DevicePath, TagFilter);
 
     public void NotifyTagsChanged()
     {
