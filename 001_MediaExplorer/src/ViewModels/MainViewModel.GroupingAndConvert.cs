@@ -526,7 +526,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
         CancelPrefetch();
         IsDownloading = true;
         var items = choice.Items.ToList();
-        ulong totalBytes = (ulong)items.Aggregate(0ul, (sum, item) => sum + item.SizeBytes);
+        ulong totalBytes = items.Aggregate(0ul, (sum, item) => sum + item.SizeBytes);
         var session = _prompts.BeginConvert(items.Count, totalBytes);
         var started = DateTime.Now;
         int saved = 0, deleted = 0;
@@ -542,7 +542,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             {
                 // When a stop is requested, every remaining file name is recorded as missed and
                 // the loop ends.
-                if (session.StopRequested) { canceled = true; missed.AddRange(items.Skip(i).Select(g => g.FileName)); break; }
+                if (session.StopRequested) { canceled = true; missed.AddRange(items.Skip(i).Select(photo => photo.FileName)); break; }
                 var item = items[i];
                 session.ReportItem(i + 1, items.Count, item.FileName);
                 string? temp = null;
