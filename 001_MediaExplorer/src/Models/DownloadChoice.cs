@@ -54,9 +54,3 @@ public sealed class DownloadResult
     /// <summary>Where the photos went, for the summary line.</summary>
     public string Folder { get; init; }
 }
-
-/// <summary>One option in the view-size menu.</summary>
-public sealed record ViewChoice(PhotoViewSize Size, string Label);
-
-/// <summary>Which media the grid is showing, and what it is called in the menu. See <see cref="MediaTypeFilter"/>.</summary>
-public sealed record MediaChoice(MediaTypeFilter Filter, string Label);
