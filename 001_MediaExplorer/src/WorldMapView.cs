@@ -241,9 +241,9 @@ public sealed class WorldMapView : FrameworkElement
     private void FitWorld()
     {
         if (ActualWidth < 20 || ActualHeight < 20) return;
-        _scale = Math.Min(ActualWidth / 3600, ActualHeight / 1800) * 0.86;
-        _originX = (ActualWidth - 3600 * _scale) / 2;
-        _originY = (ActualHeight - 1800 * _scale) / 2;
+        _scale = Math.Min(ActualWidth / WorldAtlas.Width, ActualHeight / WorldAtlas.Height) * 0.86;
+        _originX = (ActualWidth - WorldAtlas.Width * _scale) / 2;
+        _originY = (ActualHeight - WorldAtlas.Height * _scale) / 2;
         InvalidateVisual();
     }
 
@@ -347,10 +347,10 @@ public sealed class WorldMapView : FrameworkElement
     }
 
     private double ScreenToLongitude(double x)
-        => (x - _originX) / Math.Max(_scale, 0.01) / 3600 * 360 - 180;
+        => (x - _originX) / Math.Max(_scale, 0.01) / WorldAtlas.Width * 360 - 180;
 
     private double ScreenToLatitude(double y)
-        => 90 - (y - _originY) / Math.Max(_scale, 0.01) / 1800 * 180;
+        => 90 - (y - _originY) / Math.Max(_scale, 0.01) / WorldAtlas.Height * 180;
 
     private void UpdateHover(Point point)
     {
