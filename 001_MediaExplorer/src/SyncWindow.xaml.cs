@@ -384,7 +384,7 @@ public partial class SyncWindow : Window
     {
         // The status dot and text follow the connection alone.
         bool active = _enabled && _deviceConnected;
-        StatusDot.Fill = _deviceConnected ? Hex(34, 197, 94) : Hex(176, 184, 196);
+        StatusDot.Fill = _deviceConnected ? BrushOf(34, 197, 94) : BrushOf(176, 184, 196);
         StatusText.Text = _deviceConnected ? "Status: Connected" : "Status: Not connected";
 
         // Falls back to a generic name when the device has none.
@@ -397,9 +397,9 @@ public partial class SyncWindow : Window
         ScheduleText.Text = DescribeSchedule();
         NextSyncText.Text = DescribeNextSync();
 
-        SyncCard.Background = Hex(active ? (243, 251, 246) : (247, 249, 252));
-        SyncCard.BorderBrush = Hex(active ? (134, 212, 164) : (225, 231, 240));
-        OnLabel.Foreground = Hex(active ? (22, 163, 74) : (138, 148, 166));
+        SyncCard.Background = BrushOf(active ? (243, 251, 246) : (247, 249, 252));
+        SyncCard.BorderBrush = BrushOf(active ? (134, 212, 164) : (225, 231, 240));
+        OnLabel.Foreground = BrushOf(active ? (22, 163, 74) : (138, 148, 166));
 
         SyncNowButton.ApplyTemplate();
         if (SyncNowButton.Template.FindName("SyncNowDot", SyncNowButton) is Ellipse dot)
@@ -418,8 +418,8 @@ public partial class SyncWindow : Window
 
     private static void PaintTile(System.Windows.Controls.Button tile, System.Windows.Controls.Border? check, bool selected)
     {
-        tile.Background = Hex(selected ? (234, 242, 252) : (247, 249, 252));
-        tile.BorderBrush = Hex(selected ? (27, 111, 234) : (225, 231, 240));
+        tile.Background = BrushOf(selected ? (234, 242, 252) : (247, 249, 252));
+        tile.BorderBrush = BrushOf(selected ? (27, 111, 234) : (225, 231, 240));
         tile.BorderThickness = new Thickness(selected ? 2 : 1);
         if (check is not null)
         {
@@ -427,9 +427,9 @@ public partial class SyncWindow : Window
         }
     }
 
-    private static SolidColorBrush Hex(int r, int g, int b) => new(Color.FromRgb((byte)r, (byte)g, (byte)b));
+    private static SolidColorBrush BrushOf(int r, int g, int b) => new(Color.FromRgb((byte)r, (byte)g, (byte)b));
 
-    private static SolidColorBrush Hex((int R, int G, int B) rgb) => Hex(rgb.R, rgb.G, rgb.B);
+    private static SolidColorBrush BrushOf((int R, int G, int B) rgb) => BrushOf(rgb.R, rgb.G, rgb.B);
 
     private string DescribeSchedule()
     {
