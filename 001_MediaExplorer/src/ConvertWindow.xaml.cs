@@ -40,7 +40,7 @@ namespace MediaExplorer
             var source = Extension(SourceType.SelectedItem as string, true);
             var matching = _selected.Where(item => ImageConvert.Matches(item.FileName, source)).ToList();
             SourceCount.Text = matching.Count == 1 ? "1 file" : $"{matching.Count:N0} files";
-            DestCount.Text = DestType.SelectedItem as string ?? "JPG";
+            DestTypeText.Text = DestType.SelectedItem as string ?? "JPG";
             ReadyText.Text = matching.Count == 0 ? "None of the selected items are " + ((SourceType.SelectedItem as string) ?? "HEIC") + "." : $"{matching.Count:N0} selected {(matching.Count == 1 ? "item" : "items")} will be converted.";
             ConvertButton.IsEnabled = matching.Count > 0 && !string.IsNullOrWhiteSpace(_sourceFolder) && !string.IsNullOrWhiteSpace(_destFolder);
         }
