@@ -173,7 +173,7 @@ public partial class DownloadWindow : Window
     private static void Highlight(System.Windows.Controls.Border card, bool active)
     {
         card.Background = new SolidColorBrush(Color.FromRgb(
-            active ? (byte)243 : (byte)245, active ? (byte)247 : (byte)247, active ? (byte)255 : (byte)251));
+            active ? (byte)243 : (byte)245, 247, active ? (byte)255 : (byte)251));
         card.BorderBrush = active
             ? new SolidColorBrush(Color.FromRgb(27, 111, 234))
             : card.Background;
