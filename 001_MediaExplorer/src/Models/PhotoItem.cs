@@ -124,9 +124,9 @@ public partial class PhotoItem : ObservableObject
     }
     public void ApplyOrientation(ushort orientation)
     {
-        if (orientation <= 1 || _baseImage is not { } base_) return;   // unrotated is _baseImage itself
+        if (orientation <= 1 || _baseImage is not { } baseImage) return;   // unrotated is _baseImage itself
         _orientation = orientation;
-        Thumbnail = BitmapFactory.WithOrientation(base_, orientation);
+        Thumbnail = BitmapFactory.WithOrientation(baseImage, orientation);
     }
 
 
