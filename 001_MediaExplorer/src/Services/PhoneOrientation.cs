@@ -115,7 +115,7 @@ internal static class PhoneOrientation
                     : "Photo properties: " + string.Join(", ", seen));
             }
 
-            if (found > (ushort)1)
+            if (found > 1)
             {
                 AppLog.Write($"Orientation for {file.Name}: {found}");
             }

@@ -72,7 +72,7 @@ internal static class VideoOrientation
                     return;
                 }
 
-                size = (long)ReadU64(header, 0);
+                size = ReadU64(header, 0);
                 headerSize = 16;
             }
             else if (size == 0)
