@@ -780,8 +780,7 @@ namespace MediaExplorer.Services
             AppendUntil(device, needed, filter, dates, progress, cancellationToken);
             bool complete = _indexComplete || PassedWindow(dates);
             CameraPage page = PageOf(_newestFirst ? _index.OrderByDescending(photo => photo.CapturedAt).ThenByDescending(ImageNumber) : _index.OrderBy(photo => photo.CapturedAt).ThenBy(ImageNumber), skip, pageSize, filter, dates);
-            page = page with { CachedCount = CountMatching(filter, dates), CatalogComplete = complete };
-            return page;
+            return page with { CachedCount = CountMatching(filter, dates), CatalogComplete = complete };
         }
 
         private int FindMatchIndex(
@@ -955,8 +954,7 @@ namespace MediaExplorer.Services
             => _thread.InvokeAsync(_ =>
             {
                 CameraPage page = PageOf(InRollOrder(), skip, pageSize, filter, dates);
-                page = page with { CachedCount = CountMatching(filter, dates), CatalogComplete = _indexComplete || PassedWindow(dates) };
-                return page;
+                return page with { CachedCount = CountMatching(filter, dates), CatalogComplete = _indexComplete || PassedWindow(dates) };
             }, cancellationToken);
 
 

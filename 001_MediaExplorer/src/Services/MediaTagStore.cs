@@ -403,8 +403,7 @@ public static class MediaTagStore
             var path = StorePath;
             if (File.Exists(path))
             {
-                string raw;
-                raw = File.ReadAllText(path);
+                string raw = File.ReadAllText(path);
                 if (TryLoadDocument(raw, out var loadedDoc) && loadedDoc != null)
                 {
                     _doc = loadedDoc;
@@ -416,7 +415,7 @@ public static class MediaTagStore
                     foreach (var pair in loaded ?? new())
                     {
                         var tags = (pair.Value ?? new List<string>()).Select(NormalizeTag).Where(tag => tag.Length > 0)
-                            .Distinct(StringComparer.OrdinalIgnoreCase).ToList() ?? new List<string>();
+                            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
                         if (tags.Count == 0) continue;
                         _doc.Items[Normalize(pair.Key)] = tags;
                         foreach (var tag in tags) TouchMeta(tag, now, used: true);

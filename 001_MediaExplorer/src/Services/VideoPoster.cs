@@ -105,8 +105,7 @@ internal static class VideoPoster
         if (remaining < 32 || remaining > 2_000_000) return null;
         var bytes = new byte[(int)remaining];
         if (stream.Read(bytes, 0, bytes.Length) != bytes.Length) return null;
-        byte[]? poster = ScanJpeg(bytes) ?? (IsJpeg(bytes) ? bytes : null);
-        return poster;
+        return ScanJpeg(bytes) ?? (IsJpeg(bytes) ? bytes : null);
     }
 
     private static byte[]? ScanJpeg(ReadOnlySpan<byte> bytes)
