@@ -5,8 +5,8 @@ using System.Windows.Media.Imaging;
 namespace MediaExplorer.Services;
 
 /// <summary>
-/// Single place that knows how to Turn library bytes into a WPF preview (HEIC through libheif,
-/// everything else through <see cref="BitmapImage"/>) and how to Apply EXIF orientation.
+/// Single place that knows how to turn library bytes into a WPF preview (HEIC through libheif,
+/// everything else through <see cref="BitmapImage"/>) and how to apply EXIF orientation.
 /// </summary>
 internal static class BitmapFactory
 {

@@ -838,13 +838,13 @@ namespace MediaExplorer.Services
                 return new PrefetchStep(pageCount, complete ? pageCount : null, count, Finished: true);
             }
 
-            int rankedPage = count / pageSize + 1;
-            int needed = dates.HasBounds ? count + pageSize : rankedPage * pageSize;
+            int pageNumber = count / pageSize + 1;
+            int needed = dates.HasBounds ? count + pageSize : pageNumber * pageSize;
             if (maxItems > 0) needed = Math.Min(needed, maxItems);
 
             progress.Report(dates.HasBounds
                 ? "Reading the date range..."
-                : $"Loading Page {rankedPage}...");
+                : $"Loading Page {pageNumber}...");
 
             AppendUntil(device, needed, filter, dates, progress, cancellationToken);
 
@@ -853,14 +853,14 @@ namespace MediaExplorer.Services
             if (!_indexComplete && !dates.HasBounds) Thread.Sleep(40);
 
             count = CountMatching(filter, dates);
-            int rankedPageCount = PageCount(count, pageSize);
+            int cachedPages = PageCount(count, pageSize);
             complete = _indexComplete || PassedWindow(dates);
             bool capped = maxItems > 0 && count >= maxItems;
-            int? filterPageCount = complete ? rankedPageCount : null;
-            if (filterPageCount is int pages)
-                progress.Report($"Loading Page {Math.Min(rankedPage, pages)} of {pages}...");
+            int? totalPages = complete ? cachedPages : null;
+            if (totalPages is int pages)
+                progress.Report($"Loading Page {Math.Min(pageNumber, pages)} of {pages}...");
 
-            return new PrefetchStep(rankedPage, filterPageCount, count, complete || capped);
+            return new PrefetchStep(pageNumber, totalPages, count, complete || capped);
         }
 
         private static int PageCount(int items, int pageSize)
@@ -1122,12 +1122,12 @@ namespace MediaExplorer.Services
             _ => true
         };
 
-        private static CameraPage PageOf(IEnumerable<PhotoItem> newestFirst, int skip, int pageSize, MediaTypeFilter filter, CaptureWindow dates = default)
+        private static CameraPage PageOf(IEnumerable<PhotoItem> ordered, int skip, int pageSize, MediaTypeFilter filter, CaptureWindow dates = default)
         {
             var page = new List<PhotoItem>();
             int seen = 0;
             bool more = false;
-            foreach (PhotoItem photo in newestFirst)
+            foreach (PhotoItem photo in ordered)
             {
                 if (!Matches(photo, filter) || !dates.Contains(photo.CapturedAt)) continue;
                 if (seen++ < skip) continue;

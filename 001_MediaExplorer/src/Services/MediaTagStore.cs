@@ -554,11 +554,11 @@ public static class MediaTagStore
     private static void WriteSealed(string folder, TagDocument document)
     {
         var plain = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(document, JsonOptions));
-        var sealed_ = FolderVault.SealForFolder(folder, plain);
+        var sealedBytes = FolderVault.SealForFolder(folder, plain);
         var sealedPath = SealedPath(folder);
         Directory.CreateDirectory(Path.GetDirectoryName(sealedPath)!);
         var tmp = sealedPath + ".tmp";
-        File.WriteAllBytes(tmp, sealed_);
+        File.WriteAllBytes(tmp, sealedBytes);
         File.Move(tmp, sealedPath, overwrite: true);
     }
 
