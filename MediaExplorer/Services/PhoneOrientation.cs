@@ -30,7 +30,7 @@ internal static class PhoneOrientation
             var library = typeof(MediaDevices.MediaDevice).Assembly;
 
             var item = Field(file, "item");
-            var mediaDevice = Field(file, "mediaDevice");
+            var mediaDevice = Field(file, "device");
             if (item is null || mediaDevice is null)
             {
                 return 1;
@@ -65,7 +65,7 @@ internal static class PhoneOrientation
 
             var getAt = valuesType.GetMethod("GetAt");
             var keyType = library.GetType("MediaDevices.Internal.PropertyKey")!;
-            var variantType = library.GetType("MediaDevices.Interfaces.PropVariant")!;
+            var variantType = library.GetType("MediaDevices.Internal.PropVariant")!;
 
             _nameProperty ??= keyType.GetProperty("Name");
             _pidField ??= keyType.GetField("pid", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);

@@ -88,7 +88,7 @@ internal static class PhoneProperties
         var library = typeof(MediaDevices.MediaDevice).Assembly;
 
         var item = Field(file, "item");
-        var mediaDevice = Field(file, "mediaDevice");
+        var mediaDevice = Field(file, "device");
         string? objectId = item?.GetType().GetProperty("Id")?.GetValue(item) as string;
         var deviceProperties = mediaDevice is null ? null : Field(mediaDevice, "deviceProperties");
         if (string.IsNullOrEmpty(objectId) || deviceProperties is null)
@@ -116,7 +116,7 @@ internal static class PhoneProperties
 
         var getAt = valuesType.GetMethod("GetAt")!;
         var keyType = library.GetType("MediaDevices.Internal.PropertyKey")!;
-        var variantType = library.GetType("MediaDevices.Interfaces.PropVariant")!;
+        var variantType = library.GetType("MediaDevices.Internal.PropVariant")!;
         var nameProperty = keyType.GetProperty("Name");
 
         for (uint index = 0; index < count && index < 80; index++)
