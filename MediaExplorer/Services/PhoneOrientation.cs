@@ -52,7 +52,8 @@ internal static class PhoneOrientation
             }
 
             object?[] args = { objectId, null, null };
-            if ((int)getValues.Invoke(deviceProperties, args)! != 0 || args[2] is null)
+            getValues.Invoke(deviceProperties, args);
+            if (args[2] is null)
             {
                 return 1;
             }
@@ -79,10 +80,7 @@ internal static class PhoneOrientation
                 object key = Activator.CreateInstance(keyType)!;
                 object value = Activator.CreateInstance(variantType)!;
                 object?[] getAtArgs = { index, key, value };
-                if ((int)getAt!.Invoke(values, getAtArgs)! != 0)
-                {
-                    continue;
-                }
+                getAt!.Invoke(values, getAtArgs);
                 key = getAtArgs[1]!;
                 value = getAtArgs[2]!;
 

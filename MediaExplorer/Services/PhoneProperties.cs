@@ -104,7 +104,8 @@ internal static class PhoneProperties
         }
 
         object?[] args = { objectId, null, null };
-        if ((int)getValues.Invoke(deviceProperties, args)! != 0 || args[2] is null)
+        getValues.Invoke(deviceProperties, args);
+        if (args[2] is null)
         {
             return pairs;
         }
@@ -124,10 +125,7 @@ internal static class PhoneProperties
             object key = Activator.CreateInstance(keyType)!;
             object variant = Activator.CreateInstance(variantType)!;
             object?[] getAtArgs = { index, key, variant };
-            if ((int)getAt.Invoke(values, getAtArgs)! != 0)
-            {
-                continue;
-            }
+            getAt.Invoke(values, getAtArgs);
             key = getAtArgs[1]!;
             variant = getAtArgs[2]!;
 
